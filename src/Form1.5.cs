@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+
+namespace QuickImage
+{
+    /// <summary>
+    /// Main window.
+    /// </summary>
+    public partial class Form1 : Form
+    {
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Security.Principal;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace QuickImage
+{
+    static class Program
+    {
+        private static readonly Mutex Mutex = new Mutex(true, Constants.AssemblyGuid);
+
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            // This must come before the PATH change, because the appended ffmpeg folder is
+            // relative and resolves against the current directory.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + ";ffmpeg\\Windows\\x64");
+            // The mutex is named, so only the first running instance acquires it. A later instance
+            // fails the zero-timeout wait and Main returns without showing a window.
+            if (Mutex.WaitOne(TimeSpan.Zero, true))
+            {
+                try
+                {
+                    Application.EnableVisualStyles();
+                    Application.SetCompatibleTextRenderingDefault(false);
+                    Application.Run(new Form1(Mutex));
+                }
+                finally
+                {
+                    Mutex.ReleaseMutex();
+                }
+            }
+        }
+    }
+}
