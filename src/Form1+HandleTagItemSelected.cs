@@ -404,8 +404,8 @@ namespace QuickImage
             }
 
             /// <summary>
-            /// All stage blocks are completed together once scanning ends; items still queued are
-            /// still processed, but nothing new is accepted.
+            /// All stage blocks are completed together once the four blocks that feed the strip
+            /// block have ended; items still queued are still processed.
             /// </summary>
             internal void CompleteTransformBlocks(Task task)
             {

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using System.Windows.Forms;
-using Configuration;
 using ImageMagick;
 using MimeDetective.Storage;
 using QuickImage.Database;
@@ -169,12 +168,7 @@ namespace QuickImage
             {
                 try
                 {
-                    imageListView.AbortImageColorAnalysis();
-                    var item = CreateListViewItem(image);
-                    imageListView.Columns.Add(nameof(image.Data.IdentifyResults), 50);
-                    imageListView.Items.Add(item);
-                    imageListView.GetListViewItemGroups();
-                    await UpdateColorsAsync(imageListView, cancellationToken);
+                    await AddImageToListView(image);
                 }
                 catch (Exception exception)
                 {
@@ -188,10 +182,10 @@ namespace QuickImage
             var databaseTransformBlock = new TransformBlock<string, Database.QuickImage>(async file => await _quickImageDatabase.GetImageAsync(file, cancellationToken), new ExecutionDataflowBlockOptions { CancellationToken = cancellationToken });
             var importTransformBlock = new TransformBlock<string, Database.QuickImage>(async path => await _quickImageDatabase.ImportImageAsync(path, cancellationToken));
 
-            // Non-blank paths are looked up in the database. Any other item falls through to the
-            // import block, whose link propagates completion, so completing fileInputBlock also
-            // ends the UI block.
-            using var databaseLink = fileInputBlock.LinkTo(databaseTransformBlock, file => !string.IsNullOrWhiteSpace(file));
+            // Paths already in the catalogue are looked up in the database. Any other item falls
+            // through to the import block, whose link propagates completion, so completing
+            // fileInputBlock also ends the UI block.
+            using var databaseLink = fileInputBlock.LinkTo(databaseTransformBlock, file => ImageExists(file, cancellationToken));
             using var databaseOutputLink = databaseTransformBlock.LinkTo(updateImageListViewActionBlock, new DataflowLinkOptions { PropagateCompletion = true });
             using var databaseNullLink = databaseTransformBlock.LinkTo(DataflowBlock.NullTarget<Database.QuickImage>(), image => image is null);
             using var importLink = fileInputBlock.LinkTo(importTransformBlock, new DataflowLinkOptions { PropagateCompletion = true });
@@ -242,7 +236,7 @@ namespace QuickImage
             // The progress bar is set up before the lock is taken. If the wait is cancelled, the
             // bar keeps these values.
             try { await _imageListViewLock.WaitAsync(cancellationToken); } catch { return; }
-            _listViewItemProgress.ProgressChanged += ListViewItemProgressOnProgressChanged;
+            _listViewItemProgress.ProgressChanged += OnListViewItemsProgress;
 
             try
             {
@@ -251,7 +245,7 @@ namespace QuickImage
             catch (Exception exception)
             {
                 Log.Error(exception, "Error while scanning text in images.");
-                _listViewItemProgress.ProgressChanged -= ListViewItemProgressOnProgressChanged;
+                _listViewItemProgress.ProgressChanged -= OnListViewItemsProgress;
                 _imageListViewLock.Release();
             }
         }
@@ -265,7 +259,7 @@ namespace QuickImage
             toolStripProgressBar1.Value = 0;
             toolStripStatusLabel1.Text = "Converting images...";
             try { await _imageListViewLock.WaitAsync(cancellationToken); } catch { return; }
-            _quickImageListViewProgress.ProgressChanged += ImageConvertProgressOnProgressChanged;
+            _quickImageListViewProgress.ProgressChanged += OnQuickImageListViewProgress;
 
             try
             {
@@ -274,7 +268,7 @@ namespace QuickImage
             catch (Exception exception)
             {
                 Log.Error(exception, "Error while converting images.");
-                _quickImageListViewProgress.ProgressChanged -= ImageConvertProgressOnProgressChanged;
+                _quickImageListViewProgress.ProgressChanged -= OnQuickImageListViewProgress;
                 _imageListViewLock.Release();
             }
         }
@@ -287,7 +281,7 @@ namespace QuickImage
             toolStripProgressBar1.Value = 0;
             toolStripStatusLabel1.Text = "Renaming image...";
             try { await _imageListViewLock.WaitAsync(cancellationToken); } catch { return; }
-            _quickImageListViewProgress.ProgressChanged += ImageRenameProgressOnProgressChanged;
+            _quickImageListViewProgress.ProgressChanged += OnQuickImageListViewOcrProgress;
 
             try
             {
@@ -300,7 +294,7 @@ namespace QuickImage
             catch (Exception exception)
             {
                 Log.Error(exception, "Error while renaming image.");
-                _quickImageListViewProgress.ProgressChanged -= ImageRenameProgressOnProgressChanged;
+                _quickImageListViewProgress.ProgressChanged -= OnQuickImageListViewOcrProgress;
                 _imageListViewLock.Release();
             }
         }
@@ -314,7 +308,7 @@ namespace QuickImage
             toolStripProgressBar1.Value = 0;
             toolStripStatusLabel1.Text = "Moving images...";
             try { await _imageListViewLock.WaitAsync(cancellationToken); } catch { return; }
-            _quickImageListViewProgress.ProgressChanged += ImageMoveProgressOnProgressChanged;
+            _quickImageListViewProgress.ProgressChanged += OverwriteRename;
 
             try
             {
@@ -322,7 +316,7 @@ namespace QuickImage
             }
             catch
             {
-                _quickImageListViewProgress.ProgressChanged -= ImageMoveProgressOnProgressChanged;
+                _quickImageListViewProgress.ProgressChanged -= OverwriteRename;
                 _imageListViewLock.Release();
             }
         }

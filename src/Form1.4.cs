@@ -50,8 +50,10 @@ namespace QuickImage
             if (toolStripProgressBar1.Value == toolStripProgressBar1.Maximum)
             {
                 // Detaches once every item has reported, so a later operation that attaches its
-                // own handler to the same progress object does not also run this one.
+                // own handler to the same progress object does not also run this one, and gives
+                // back the list lock that OcrImagesAsync took.
                 _listViewItemProgress.ProgressChanged -= OnListViewItemsProgress;
+                _imageListViewLock.Release();
             }
         }
 
@@ -365,6 +367,11 @@ namespace QuickImage
         /// </summary>
         private void SelectTags(ListViewItem[] enumerable)
         {
+            // A new selection cancels the one still running.
+            _selectionCancellationTokenSource?.Cancel();
+            _selectionCancellationTokenSource = new CancellationTokenSource();
+            _combinedSelectionCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken, _selectionCancellationTokenSource.Token).Token;
+
             BufferBlock<string> bufferBlock = new BufferBlock<string>(
                 new DataflowBlockOptions {CancellationToken = _combinedSelectionCancellationToken});
 

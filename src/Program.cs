@@ -19,6 +19,7 @@ namespace QuickImage
             // relative and resolves against the current directory.
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + ";ffmpeg\\Windows\\x64");
+            Utilities.MagickNativeLibrary.Load();
             // The mutex is named, so only the first running instance acquires it. A later instance
             // fails the zero-timeout wait and Main returns without showing a window.
             if (Mutex.WaitOne(TimeSpan.Zero, true))

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using JotFormTracker;
+using static QuickImage.JotFormTracker;
 using QuickImage.Database;
 using QuickImage.Utilities;
 using Shipwreck.Phash.Bitmaps;
@@ -16,7 +16,7 @@ using TaskScheduler = System.Threading.Tasks.TaskScheduler;
 
 namespace QuickImage
 {
-    public partial class QuickImage : Form
+    public partial class Form1 : Form
     {
         private CancellationTokenSource _linkedSearchCancellationTokenSource;
 
@@ -24,13 +24,13 @@ namespace QuickImage
         {
             // Jot persists the selected tab, splitter position, search mode and the three check
             // boxes between runs.
+            Tracker.Configure<Form1>().Properties(form => new { form.tabControl1.SelectedIndex });
+            Tracker.Configure<Form1>().Properties(form => new { form.splitContainer3.SplitterDistance });
+            Tracker.Configure<Form1>().Properties(form => new { form.radioButton1.Checked });
+            Tracker.Configure<Form1>().Properties(form => new { form.checkBox1.Checked, form.checkBox1.CheckState });
+            Tracker.Configure<Form1>().Properties(form => new { form.checkBox2.Checked, form.checkBox2.CheckState });
+            Tracker.Configure<Form1>().Properties(form => new { form.checkBox3.Checked, form.checkBox3.CheckState });
             Tracker.Track(this);
-            Tracker.Configure<QuickImage>().Properties(form => new { form.tabControl1.SelectedIndex });
-            Tracker.Configure<QuickImage>().Properties(form => new { form.splitContainer3.SplitterDistance });
-            Tracker.Configure<QuickImage>().Properties(form => new { form.radioButton1.Checked });
-            Tracker.Configure<QuickImage>().Properties(form => new { form.checkBox1.Checked, form.checkBox1.CheckState });
-            Tracker.Configure<QuickImage>().Properties(form => new { form.checkBox2.Checked, form.checkBox2.CheckState });
-            Tracker.Configure<QuickImage>().Properties(form => new { form.checkBox3.Checked, form.checkBox3.CheckState });
             Configuration = await LoadConfiguration();
             PerformUpgrade();
             // Loads the catalogue off the UI thread. It holds _imageListViewLock for the whole
@@ -160,14 +160,14 @@ namespace QuickImage
                 // The progress handler is attached only while this operation runs. Otherwise
                 // progress from other operations sharing _listViewItemProgress would also move
                 // this bar.
-                _listViewItemProgress.ProgressChanged += ListViewItemProgressOnProgressChanged;
+                _listViewItemProgress.ProgressChanged += OnSyncTagListView;
                 try
                 {
                     await RemoveTags(imageListViewItems, tags, _magicMime, _listViewItemProgress, _cancellationToken);
                 }
                 finally
                 {
-                    _listViewItemProgress.ProgressChanged -= ListViewItemProgressOnProgressChanged;
+                    _listViewItemProgress.ProgressChanged -= OnSyncTagListView;
                 }
                 // A click on the label does not toggle the check box by itself, so it is toggled
                 // here to match the tag change just applied.
@@ -178,14 +178,14 @@ namespace QuickImage
                 return;
             }
             toolStripStatusLabel1.Text = "Adding tags...";
-            _listViewItemProgress.ProgressChanged += ListViewItemProgressOnProgressChanged;
+            _listViewItemProgress.ProgressChanged += OnSyncTagListView;
             try
             {
                 await AddTags(imageListViewItems, tags, _magicMime, _listViewItemProgress, _cancellationToken);
             }
             finally
             {
-                _listViewItemProgress.ProgressChanged -= ListViewItemProgressOnProgressChanged;
+                _listViewItemProgress.ProgressChanged -= OnSyncTagListView;
             }
             if (hitTest.Location == ListViewHitTestLocations.Label)
             {
@@ -255,7 +255,7 @@ namespace QuickImage
         private async void removeToolStripMenuItem_Click(object sender, EventArgs e)
         {
             var imageListViewItems = imageListView.SelectedItems.OfType<ListViewItem>().ToArray();
-            await RemoveImagesAsync(imageListViewItems, _cancellationToken);
+            RemoveImages(imageListViewItems, _cancellationToken);
         }
 
         /// <summary>
@@ -541,14 +541,14 @@ namespace QuickImage
             }
             // The handler is attached only for this run and detached in the finally block together
             // with releasing the lock.
-            _listViewItemProgress.ProgressChanged += SynchronizeTagsProgressOnProgressChanged;
+            _listViewItemProgress.ProgressChanged += OnListViewItemFinished;
             try
             {
                 await BalanceImageTags(items, _magicMime, _listViewItemProgress, _cancellationToken);
             }
             finally
             {
-                _listViewItemProgress.ProgressChanged -= SynchronizeTagsProgressOnProgressChanged;
+                _listViewItemProgress.ProgressChanged -= OnListViewItemFinished;
                 _imageListViewLock.Release();
             }
         }

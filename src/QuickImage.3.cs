@@ -8,15 +8,9 @@ using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using System.Windows;
 using System.Windows.Forms;
-using Configuration;
 using ImageMagick;
-using QuickImage.Data;
-using QuickImage.Theming;
 using QuickImage.Utilities;
 using QuickImage.Utilities.Controls;
-using QuickImage.Utilities.Dialogs;
-using QuickImage.Utilities.Menus;
-using QuickImage.Utilities.NetSparkle;
 using Serilog;
 using Serilog.Events;
 using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
@@ -27,7 +21,7 @@ using ToolStripItem = System.Windows.Forms.ToolStripItem;
 
 namespace QuickImage
 {
-    public partial class QuickImage : Form
+    public partial class Form1 : Form
     {
         private async void imageListView_DragDrop(object sender, DragEventArgs e)
         {
@@ -283,7 +277,7 @@ namespace QuickImage
         private void imageListView_MouseUp(object sender, MouseEventArgs e)
         {
             IEnumerable<ListViewItem> selectedItems = imageListView.SelectedItems.OfType<ListViewItem>();
-            SelectTags(selectedItems);
+            SelectTags(selectedItems.ToArray());
         }
 
         private async void imageListView_KeyUp(object sender, KeyEventArgs e)
@@ -294,7 +288,7 @@ namespace QuickImage
 
             if (e.KeyCode == Keys.Delete)
             {
-                await RemoveImagesAsync(selectedItems, _cancellationToken);
+                RemoveImages(selectedItems, _cancellationToken);
             }
             else
             {

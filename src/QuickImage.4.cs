@@ -18,221 +18,84 @@ using System.Windows.Forms;
 
 namespace QuickImage
 {
-    public partial class QuickImage : Form
+    public partial class Form1 : Form
     {
         private async void imageListView_ItemDrag(object sender, ItemDragEventArgs e)
         {
+            // One step for the scan, the copy, the three conversions and the strip.
             toolStripProgressBar1.Style = ProgressBarStyle.Continuous;
             toolStripProgressBar1.Minimum = 0;
             toolStripProgressBar1.Value = 0;
-            toolStripProgressBar1.Maximum = 3;
+            toolStripProgressBar1.Maximum = 6;
 
-            var prepareBlock = new BufferBlock<ListViewItem>(new DataflowBlockOptions
-            { CancellationToken = _cancellationToken });
+            var state = new DragDropState { mainForm = this, files = new HashSet<string>() };
+            var options = new ExecutionDataflowBlockOptions { CancellationToken = _cancellationToken };
 
-            var createPathsBlock = new TransformBlock<ListViewItem, (string, string, string, string, string)>(async transformInfo =>
+            var scanTransformBlock = new TransformBlock<ListViewItem, (string, string, string, string, string)>(state.ScanItemAsync, options);
+            state.jpegTransformBlock = new TransformBlock<(string, string, string, string, string), string>(state.ConvertToJpegAsync, options);
+            state.pngTransformBlock = new TransformBlock<(string, string, string, string, string), string>(state.ConvertToPngAsync, options);
+            state.bmpTransformBlock = new TransformBlock<(string, string, string, string, string), string>(state.ConvertToBmpAsync, options);
+            state.noConvertTransformBlock = new TransformBlock<(string, string, string, string, string), string>(state.CopyWithoutConversionAsync, options);
+            state.iptcStripTransformBlock = new TransformBlock<string, string>(state.StripTagsAsync, options);
+            state.outputBlock = new BufferBlock<string>(new DataflowBlockOptions { CancellationToken = _cancellationToken });
+
+            // Links are offered in order: an item that no conversion takes falls to the plain
+            // copy, and a file that is not to be stripped falls to the output.
+            var propagate = new DataflowLinkOptions { PropagateCompletion = true };
+            using var scanJpegLink = scanTransformBlock.LinkTo(state.jpegTransformBlock, propagate, state.ShouldConvertToJpeg);
+            using var scanPngLink = scanTransformBlock.LinkTo(state.pngTransformBlock, propagate, state.ShouldConvertToPng);
+            using var scanBmpLink = scanTransformBlock.LinkTo(state.bmpTransformBlock, propagate, state.ShouldConvertToBmp);
+            using var scanCopyLink = scanTransformBlock.LinkTo(state.noConvertTransformBlock, propagate);
+            using var jpegStripLink = state.jpegTransformBlock.LinkTo(state.iptcStripTransformBlock, state.ShouldStripTagsAfterJpeg);
+            using var jpegOutputLink = state.jpegTransformBlock.LinkTo(state.outputBlock);
+            using var pngStripLink = state.pngTransformBlock.LinkTo(state.iptcStripTransformBlock, state.ShouldStripTagsAfterPng);
+            using var pngOutputLink = state.pngTransformBlock.LinkTo(state.outputBlock);
+            using var bmpStripLink = state.bmpTransformBlock.LinkTo(state.iptcStripTransformBlock, state.ShouldStripTagsAfterBmp);
+            using var bmpOutputLink = state.bmpTransformBlock.LinkTo(state.outputBlock);
+            using var copyStripLink = state.noConvertTransformBlock.LinkTo(state.iptcStripTransformBlock, state.ShouldStripTagsAfterCopy);
+            using var copyOutputLink = state.noConvertTransformBlock.LinkTo(state.outputBlock);
+            using var stripOutputLink = state.iptcStripTransformBlock.LinkTo(state.outputBlock);
+
+            _ = scanTransformBlock.Completion.ContinueWith(state.OnScanCompleted, _formTaskScheduler);
+            _ = state.noConvertTransformBlock.Completion.ContinueWith(state.OnCopyCompleted, _formTaskScheduler);
+            _ = state.jpegTransformBlock.Completion.ContinueWith(state.OnJpegConversionCompleted, _formTaskScheduler);
+            _ = state.pngTransformBlock.Completion.ContinueWith(state.OnPngConversionCompleted, _formTaskScheduler);
+            _ = state.bmpTransformBlock.Completion.ContinueWith(state.OnBmpConversionCompleted, _formTaskScheduler);
+            _ = state.iptcStripTransformBlock.Completion.ContinueWith(state.OnStripCompleted, _formTaskScheduler);
+
+            // The strip block has four sources, so it is ended only once all of them have ended;
+            // the output is ended after the strip block.
+            var conversions = Task.WhenAll(state.jpegTransformBlock.Completion, state.pngTransformBlock.Completion,
+                state.bmpTransformBlock.Completion, state.noConvertTransformBlock.Completion);
+            _ = conversions.ContinueWith(state.CompleteTransformBlocks, _cancellationToken);
+            _ = Task.WhenAll(conversions, state.iptcStripTransformBlock.Completion).ContinueWith(state.CompleteOutputBlock, _cancellationToken);
+
+            foreach (var item in imageListView.SelectedItems.OfType<ListViewItem>().ToArray())
             {
-                var itemDescriptor = ImageListViewItem.GetDescriptor(transformInfo.Name, ImageListViewColumnPositionEnum.NAME);
-                var errorItemDescriptor = ImageListViewSubItem.GetDescriptor(ImageListViewColumnPositionEnum.ERROR);
-                var lastErrorSubItem = transformInfo.SubItems[errorItemDescriptor];
-                var jpegSubItem = transformInfo.SubItems[ImageListViewSubItem.GetDescriptor(ImageListViewColumnPositionEnum.JPEGQUALITY)];
-                var filenameWithExtension = transformInfo.SubItems[itemDescriptor];
-
-                // The item's Tag holds the Image whose FilePath is sniffed and converted.
-                var program = (Image)transformInfo.Tag;
-
-                // The MIME type is taken from the file content, not from its name.
-                MagicMime.Match sniffedMatch = await _magicMime.FileMatchAsync(program.FilePath, _cancellationToken);
-
-                // The last argument tells the factory whether the sniffed extension is one of the
-                // extra GIF extensions in the configuration.
-                var converterTuple = ConverterFactory.Create(_formTaskScheduler, jpegSubItem.Text, filenameWithExtension.Text, _cancellationToken, sniffedMatch.Mime, this.Configuration.AdditionalSupportedGifExt.Contains(sniffedMatch.Extension));
-
-                return converterTuple;
-            },
-            new ExecutionDataflowBlockOptions
-            { CancellationToken = _cancellationToken });
-
-            // Each inner exception overwrites the label, so only the last message stays visible.
-            createPathsBlock.Completion.ContinueWith(task =>
-            {
-                if (task.Exception == null)
-                {
-                    return;
-                }
-
-                foreach (var exception in task.Exception.InnerExceptions)
-                {
-                    toolStripStatusLabel1.Text = exception.Message;
-                }
-            },
-            _formTaskScheduler);
-
-            BufferBlock<string> outputBlock;
-
-            var noConvertTransformBlock = new TransformBlock<(string, string, string, string, string), string>(imageTuple =>
-            {
-                var (srcFile, _, _, _, outputTypeText) = imageTuple;
-
-                // "--" means pass the source file on as it is. Any other type that reaches here
-                // yields null, which is dropped at the NullTarget below.
-                if (outputTypeText.Equals("--", StringComparison.Ordinal))
-                {
-                    return Task.FromResult(srcFile);
-                }
-
-                return Task.FromResult<string>(null);
-            },
-            new ExecutionDataflowBlockOptions
-            { CancellationToken = _cancellationToken });
-
-            // ContinueWith fires on fault and cancellation too, so this message appears whichever
-            // way the block ended.
-            noConvertTransformBlock.Completion.ContinueWith(_ => toolStripStatusLabel1.Text = "No convert transformation completed!", _formTaskScheduler);
-
-            var jpegTransformBlock = new TransformBlock<(string, string, string, string, string), string>(async imageTuple =>
-            {
-                // Item2 is the directory the converter writes into, and Item1 is the source file.
-                var dir = imageTuple.Item2;
-
-                return await ImageFunctions.PerformConversionToFormatAsync(imageTuple.Item1,
-                    dir, (directory) => new JpegConverter(directory, new MagicImage(imageTuple.Item1)), _cancellationToken);
-            },
-            new ExecutionDataflowBlockOptions
-            { CancellationToken = _cancellationToken });
-
-            jpegTransformBlock.Completion.ContinueWith(_ => toolStripStatusLabel1.Text = "Jpeg transformation block completed.", _formTaskScheduler);
-
-            var pngTransformBlock = new TransformBlock<(string, string, string, string, string), string>(async imageTuple =>
-            {
-                var dir = imageTuple.Item2;
-
-                return await ImageFunctions.PerformConversionToFormatAsync(imageTuple.Item1,
-                    dir, (directory) => new PngConverter(directory, new MagicImage(imageTuple.Item1)), _cancellationToken);
-            },
-            new ExecutionDataflowBlockOptions
-            { CancellationToken = _cancellationToken });
-
-            pngTransformBlock.Completion.ContinueWith(_ => toolStripStatusLabel1.Text = "Png transformation block completed.", _formTaskScheduler);
-
-            var bmpTransformBlock = new TransformBlock<(string, string, string, string, string), string>(async imageTuple =>
-            {
-                var dir = imageTuple.Item2;
-
-                return await ImageFunctions.PerformConversionToFormatAsync(imageTuple.Item1,
-                    dir, (directory) => new BmpConverter(directory, new MagicImage(imageTuple.Item1)), _cancellationToken);
-            },
-            new ExecutionDataflowBlockOptions
-            { CancellationToken = _cancellationToken });
-
-            bmpTransformBlock.Completion.ContinueWith(_ => toolStripStatusLabel1.Text = "Bmp transformation block completed.", _formTaskScheduler);
-
-            var iptcStripTransformBlock = new TransformBlock<string, string>(file => ImageFunctions.TryStripImageObject(file, _cancellationToken),
-                new ExecutionDataflowBlockOptions
-                { CancellationToken = _cancellationToken });
-            iptcStripTransformBlock.Completion.ContinueWith(_ => toolStripStatusLabel1.Text = "Iptc strip transformation block completed.", _formTaskScheduler);
-
-            outputBlock = new BufferBlock<string>(new DataflowBlockOptions
-            { CancellationToken = _cancellationToken });
-
-            // Only this link propagates completion. The later blocks have several sources each, so
-            // propagation from any one of them would close a block while the others were still
-            // sending. They are completed by hand once the createPathsBlock finishes.
-            using var linkUnlink1 = prepareBlock.LinkTo(createPathsBlock, new DataflowLinkOptions { PropagateCompletion = true });
-            // A TransformBlock offers each output to its links in the order they were made, and
-            // the first target that accepts it keeps it. The typed links must therefore come
-            // before the unfiltered noConvert link. Item5 is the output type text, compared
-            // ordinally, so "JPG" matches none of them.
-            using var linkUnlink2 = createPathsBlock.LinkTo(jpegTransformBlock, tuple => tuple.Item5.Equals("jpg", StringComparison.Ordinal));
-            // The strip link must come before the plain output link. When stripping is off or
-            // conversion returned an empty path, the file falls through to outputBlock unchanged.
-            using var linkUnlink3 = jpegTransformBlock.LinkTo(iptcStripTransformBlock, file => Settings.Default.Jpeg_StripIptcOnConvert && !string.IsNullOrEmpty(file));
-            using var linkUnlink4 = jpegTransformBlock.LinkTo(outputBlock);
-
-            using var linkUnlink5 = createPathsBlock.LinkTo(pngTransformBlock, tuple => tuple.Item5.Equals("png", StringComparison.Ordinal));
-            using var linkUnlink6 = pngTransformBlock.LinkTo(iptcStripTransformBlock, file => Settings.Default.Png_StripIptcOnConvert && !string.IsNullOrEmpty(file));
-            using var linkUnlink7 = pngTransformBlock.LinkTo(outputBlock);
-
-            using var linkUnlink8 = createPathsBlock.LinkTo(bmpTransformBlock, tuple => tuple.Item5.Equals("bmp", StringComparison.Ordinal));
-            using var linkUnlink9 = bmpTransformBlock.LinkTo(iptcStripTransformBlock, file => Settings.Default.Bmp_StripIptcOnConvert && !string.IsNullOrEmpty(file));
-            using var linkUnlink10 = bmpTransformBlock.LinkTo(outputBlock);
-
-            // This link has no predicate, so every tuple the typed links reject goes here,
-            // including "--" and any other type text.
-            using var linkUnlink15 = createPathsBlock.LinkTo(noConvertTransformBlock);
-            // This is a fallback sink. A message that no link accepts stays at the head of the
-            // output queue and stalls the block.
-            using var linkUnlink16 = createPathsBlock.LinkTo(DataflowBlock.NullTarget<(string, string, string, string, string)>());
-
-            using var linkUnlink11 = noConvertTransformBlock.LinkTo(iptcStripTransformBlock, file => Settings.Default.Jpeg_StripIptcOnConvert && !string.IsNullOrEmpty(file));
-            // An empty or null strip result is discarded rather than handed to the drop.
-            using var linkUnlink12 = iptcStripTransformBlock.LinkTo(outputBlock, file => !string.IsNullOrEmpty(file));
-            using var linkUnlink13 = iptcStripTransformBlock.LinkTo(DataflowBlock.NullTarget<string>());
-            using var linkUnlinkTest = noConvertTransformBlock.LinkTo(outputBlock, file => !string.IsNullOrEmpty(file));
-            using var linkUnlink14 = noConvertTransformBlock.LinkTo(DataflowBlock.NullTarget<string>());
-
-            foreach (var item in imageListView.SelectedItems.OfType<ListViewItem>())
-            {
-                await prepareBlock.SendAsync(item, _cancellationToken);
+                await scanTransformBlock.SendAsync(item, _cancellationToken);
             }
 
-            prepareBlock.Complete();
+            scanTransformBlock.Complete();
 
-            // The continuation runs whether createPathsBlock ends normally or faults. If the token
-            // is cancelled first, it is skipped and the downstream blocks are never completed.
-            await createPathsBlock.Completion.ContinueWith(_ =>
+            while (await state.outputBlock.OutputAvailableAsync(_cancellationToken))
             {
-                noConvertTransformBlock.Complete();
-                jpegTransformBlock.Complete();
-                pngTransformBlock.Complete();
-                bmpTransformBlock.Complete();
-                // The strip block is fed by all four blocks, so it is completed only after every
-                // one of them has finished.
-                Task.WhenAll(noConvertTransformBlock.Completion, jpegTransformBlock.Completion,
-                    pngTransformBlock.Completion, bmpTransformBlock.Completion)
-                    .ContinueWith(__ => iptcStripTransformBlock.Complete(), _cancellationToken);
-            }, _cancellationToken);
-
-            // outputBlock can be completed only after every block that posts to it has finished.
-            // Completing it ends the receive loop below once its contents are drained.
-            await Task.WhenAll(jpegTransformBlock.Completion, pngTransformBlock.Completion,
-                bmpTransformBlock.Completion, iptcStripTransformBlock.Completion, noConvertTransformBlock.Completion)
-                .ContinueWith(_ =>
+                if (state.outputBlock.TryReceiveAll(out var files))
                 {
-                    outputBlock.Complete();
-                    // This continuation may run on a pool thread, so the label is updated through
-                    // the form.
-                    this.InvokeIfRequired(__ => toolStripStatusLabel1.Text = "Processing complete!");
-                }, _cancellationToken);
-
-            // A HashSet drops duplicate paths. The loop ends once outputBlock is completed and
-            // empty.
-            var files = new HashSet<string>();
-            while (await outputBlock.OutputAvailableAsync(_cancellationToken))
-            {
-                if (outputBlock.TryReceiveAll(out var fileCol))
-                {
-                    files.UnionWith(fileCol);
+                    state.files.UnionWith(files);
                 }
             }
-            // Conversion blocks post their result to outputBlock even when it is empty.
-            files.RemoveWhere(string.IsNullOrEmpty);
-            this.InvokeIfRequired(_ => toolStripStatusLabel1.Text = "Preparing files to be dragged off to destination!");
 
-            //Cannot drag and drop if there is no files
-            if (files.Count == 0)
+            // A failed strip gives an empty name.
+            state.files.RemoveWhere(string.IsNullOrEmpty);
+            state.data = new DataObject(DataFormats.FileDrop, state.files.ToArray());
+            this.InvokeIfRequired(state.ShowReadyCount);
+
+            if (state.files.Count == 0)
             {
                 return;
             }
 
-            var data = new DataObject(DataFormats.FileDrop, files.ToArray());
-
-            this.InvokeIfRequired(_ =>
-            {
-                toolStripStatusLabel1.Text = "Files prepared for dragging to destination!";
-                // DoDragDrop must run on the UI thread and returns only when the drop ends.
-                imageListView.DoDragDrop(data, DragDropEffects.Copy);
-            });
+            this.InvokeIfRequired(state.StartDragDrop);
         }
 
         private void imageListView_DragOver(object sender, DragEventArgs e)
@@ -338,14 +201,14 @@ namespace QuickImage
 
             toolStripStatusLabel1.Text = $"Stripping tags...";
 
-            this._listViewItemProgress.ProgressChanged += ListViewItemProgress_ProgressChanged;
+            this._listViewItemProgress.ProgressChanged += OnStripTagsProgress;
             try
             {
                 await StripTags(selectedImageItems, this._magicMime, _listViewItemProgress, _cancellationToken);
             }
             catch
             {
-                this._listViewItemProgress.ProgressChanged -= ListViewItemProgress_ProgressChanged;
+                this._listViewItemProgress.ProgressChanged -= OnStripTagsProgress;
             }
         }
 

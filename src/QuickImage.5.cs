@@ -12,7 +12,7 @@ using QuickImage.Utilities.Extensions;
 
 namespace QuickImage
 {
-    public partial class QuickImage : Form
+    public partial class Form1 : Form
     {
         private EventHandler<ImageListViewItemProgress<(ListViewItem, global::QuickImage.Database.QuickImage)>> ConvertingImagesProgressHandler(CancellationToken cancellationToken)
         {
@@ -111,7 +111,7 @@ namespace QuickImage
             return OnProgressChanged;
         }
 
-        public static async IAsyncEnumerable<(string, Stream, MimeDetective.Storage.Definition)> LoadSlideShowItems(IDataObject data, MagicMime magicMime, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        public static async IAsyncEnumerable<(string, Stream, MimeDetective.Storage.Definition)> GetDragDropFiles(IDataObject data, MagicMime magicMime, [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             // A file drop takes precedence; virtual file contents are only read when no file paths
             // were dropped.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -9,11 +10,11 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using QuickImage.QuickImages;
-using QuickImage.QuickImages.Parts;
+using ImageMagick;
 using QuickImage.Utilities.Serialization.Comma_Separated_Values;
 using Serilog;
 using Shipwreck.Phash;
+using Shipwreck.Phash.Bitmaps;
 
 namespace QuickImage.Database
 {
@@ -1230,6 +1231,40 @@ namespace QuickImage.Database
         public async Task<bool> RemoveImageAsync(QuickImage image, CancellationToken cancellationToken)
         {
             return await RemoveImageAsync(image.File, cancellationToken);
+        }
+
+        /// <summary>
+        /// Catalogues a file without tags: the first frame (of a video too) gives the perceptual
+        /// hash and the thumbnail. Returns null when the file cannot be read or stored.
+        /// </summary>
+        public async Task<QuickImage> ImportImageAsync(string file, CancellationToken cancellationToken)
+        {
+            try
+            {
+                using var imageCollection = new MagickImageCollection();
+                await imageCollection.ReadAsync(file, new MagickReadSettings { FrameIndex = 0, FrameCount = 1 }, cancellationToken);
+                using var bitmapMemoryStream = new MemoryStream();
+                await imageCollection[0].WriteAsync(bitmapMemoryStream, MagickFormat.Bmp, cancellationToken);
+                bitmapMemoryStream.Position = 0;
+                Digest hash;
+                using (var hashBitmap = Image.FromStream(bitmapMemoryStream))
+                {
+                    hash = ImagePhash.ComputeDigest(hashBitmap.ToBitmap(PixelFormat.Undefined).ToLuminanceImage(), 3.5f, 1f, 180);
+                }
+                bitmapMemoryStream.Position = 0;
+                var thumbnail = await global::QuickImage.Form1.CreateThumbnail(bitmapMemoryStream, 128, 128, cancellationToken);
+                var image = new QuickImage(file, hash, Array.Empty<string>(), thumbnail);
+                if (!await AddImageAsync(image, cancellationToken))
+                {
+                    throw new ArgumentException($"Could not add image {file} to database.");
+                }
+                return image;
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "Could not import image {File}.", file);
+                return null;
+            }
         }
     }
 }

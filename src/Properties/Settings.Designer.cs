@@ -12,5 +12,13 @@ namespace QuickImage.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8765/appcast.xml")]
+        public string UpdateAppCastUrl {
+            get {
+                return ((string)(this["UpdateAppCastUrl"]));
+            }
+        }
     }
 }

@@ -1,0 +1,8 @@
+namespace QuickImage.Configuration
+{
+    public enum DragDropRenameMethod
+    {
+        Random,
+        Timestamp
+    }
+}
