@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
@@ -22,7 +23,7 @@ namespace QuickImage
             Utilities.MagickNativeLibrary.Load();
             // The mutex is named, so only the first running instance acquires it. A later instance
             // fails the zero-timeout wait and Main returns without showing a window.
-            if (Mutex.WaitOne(TimeSpan.Zero, true))
+            if (Mutex.WaitOne(TimeSpan.Zero, true) && LockInstance())
             {
                 try
                 {
@@ -34,6 +35,32 @@ namespace QuickImage
                 {
                     Mutex.ReleaseMutex();
                 }
+            }
+        }
+
+        private static FileStream _instanceLock;
+
+        /// <summary>
+        /// Mono's named mutexes are local to one process, so off Windows a lock on a file in the
+        /// user application directory also keeps a second instance from starting.
+        /// </summary>
+        private static bool LockInstance()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                return true;
+            }
+
+            Directory.CreateDirectory(Constants.UserApplicationDirectory);
+            _instanceLock = new FileStream(Path.Combine(Constants.UserApplicationDirectory, "QuickImage.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            try
+            {
+                _instanceLock.Lock(0, 1);
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
             }
         }
     }
