@@ -26,6 +26,11 @@ namespace QuickImage.Utilities
             }
 
             new Bitmap(1, 1).Dispose();
+            // The library also carries its own C++ runtime, whose locale facet ids are process-wide
+            // (GNU unique) symbols; when that copy numbers them first, the system C++ runtime under
+            // Tesseract fails to read its language data and aborts the process (unicharset.cpp).
+            // Loading Tesseract's library first lets the system runtime number them.
+            dlopen(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "x64", "libtesseract50.so"), RtldNow);
             var architecture = RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
             dlopen(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, $"libMagick.Native-Q8-{architecture}.dll.so"), RtldNow | RtldDeepBind);
         }
