@@ -27,6 +27,7 @@ namespace QuickImage
             Tracker.Configure<Form1>().Properties(form => new { form.tabControl1.SelectedIndex });
             Tracker.Configure<Form1>().Properties(form => new { form.splitContainer3.SplitterDistance });
             Tracker.Configure<Form1>().Properties(form => new { form.radioButton1.Checked });
+            Tracker.Configure<Form1>().Properties(form => new { form.radioButton2.Checked });
             Tracker.Configure<Form1>().Properties(form => new { form.checkBox1.Checked, form.checkBox1.CheckState });
             Tracker.Configure<Form1>().Properties(form => new { form.checkBox2.Checked, form.checkBox2.CheckState });
             Tracker.Configure<Form1>().Properties(form => new { form.checkBox3.Checked, form.checkBox3.CheckState });
