@@ -56,12 +56,22 @@ namespace NetSparkleUpdater
             };
         }
 
-        /// <summary>Shows the factory's update window and passes its answer on through UserRespondedToUpdate.</summary>
+        /// <summary>
+        /// Shows the factory's update window and passes its answer on through UserRespondedToUpdate;
+        /// after an answer (install, remind me later, skip) the window is closed, as the library does.
+        /// </summary>
         public void ShowUpdateNeededUI(List<AppCastItem> updates)
         {
             UIFactory ??= new UIFactory(null);
             IUpdateAvailable window = UIFactory.CreateUpdateAvailableWindow(updates, _signatureVerifier, CurrentVersion, AppName, false);
-            window.UserResponded += (sender, e) => UserRespondedToUpdate?.Invoke(sender, e);
+            window.UserResponded += (sender, e) =>
+            {
+                UserRespondedToUpdate?.Invoke(sender, e);
+                if (e.Result != UpdateAvailableResult.None)
+                {
+                    window.Close();
+                }
+            };
             window.Show();
         }
 
