@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using NetSparkleUpdater.Enums;
@@ -23,11 +24,16 @@ namespace NetSparkleUpdater
         private readonly string _appcastUrl;
         private readonly ISignatureVerifier _signatureVerifier;
 
+        /// <summary>
+        /// The running version and name are the entry assembly's; in a host without one (a test
+        /// runner) they are those of the assembly that creates the updater.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public SparkleUpdater(string appcastUrl, ISignatureVerifier signatureVerifier)
         {
             _appcastUrl = appcastUrl;
             _signatureVerifier = signatureVerifier;
-            AssemblyName entry = Assembly.GetEntryAssembly()?.GetName();
+            AssemblyName entry = (Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly()).GetName();
             CurrentVersion = entry?.Version?.ToString();
             AppName = entry?.Name;
         }
