@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using NetSparkleUpdater.Enums;
@@ -23,11 +24,16 @@ namespace NetSparkleUpdater
         private readonly string _appcastUrl;
         private readonly ISignatureVerifier _signatureVerifier;
 
+        /// <summary>
+        /// The running version and name are the entry assembly's; in a host without one (a test
+        /// runner) they are those of the assembly that creates the updater.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public SparkleUpdater(string appcastUrl, ISignatureVerifier signatureVerifier)
         {
             _appcastUrl = appcastUrl;
             _signatureVerifier = signatureVerifier;
-            AssemblyName entry = Assembly.GetEntryAssembly()?.GetName();
+            AssemblyName entry = (Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly()).GetName();
             CurrentVersion = entry?.Version?.ToString();
             AppName = entry?.Name;
         }
@@ -56,12 +62,22 @@ namespace NetSparkleUpdater
             };
         }
 
-        /// <summary>Shows the factory's update window and passes its answer on through UserRespondedToUpdate.</summary>
+        /// <summary>
+        /// Shows the factory's update window and passes its answer on through UserRespondedToUpdate;
+        /// after an answer (install, remind me later, skip) the window is closed, as the library does.
+        /// </summary>
         public void ShowUpdateNeededUI(List<AppCastItem> updates)
         {
             UIFactory ??= new UIFactory(null);
             IUpdateAvailable window = UIFactory.CreateUpdateAvailableWindow(updates, _signatureVerifier, CurrentVersion, AppName, false);
-            window.UserResponded += (sender, e) => UserRespondedToUpdate?.Invoke(sender, e);
+            window.UserResponded += (sender, e) =>
+            {
+                UserRespondedToUpdate?.Invoke(sender, e);
+                if (e.Result != UpdateAvailableResult.None)
+                {
+                    window.Close();
+                }
+            };
             window.Show();
         }
 
