@@ -158,7 +158,7 @@ namespace QuickImage
         }
 
         /// <summary>
-        /// Draws the image centred and scaled to fit into a transparent bitmap of the given size.
+        /// Draws the image centred and scaled to fit into a bitmap of the given size.
         /// </summary>
         internal static Task<Bitmap> CreateThumbnail(Stream stream, int width, int height, CancellationToken cancellationToken)
         {
@@ -170,6 +170,8 @@ namespace QuickImage
                 var thumbnailHeight = Math.Max(1, (int)(image.Height * scale));
                 var thumbnail = new Bitmap(width, height);
                 using var graphics = Graphics.FromImage(thumbnail);
+                // The catalogue keeps thumbnails as BMP, which has no transparency.
+                graphics.Clear(SystemColors.Window);
                 graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 graphics.DrawImage(image, (width - thumbnailWidth) / 2, (height - thumbnailHeight) / 2, thumbnailWidth, thumbnailHeight);
                 return thumbnail;

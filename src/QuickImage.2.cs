@@ -32,7 +32,6 @@ namespace QuickImage
             Tracker.Configure<Form1>().Properties(form => new { form.checkBox2.Checked, form.checkBox2.CheckState });
             Tracker.Configure<Form1>().Properties(form => new { form.checkBox3.Checked, form.checkBox3.CheckState });
             Tracker.Track(this);
-            radioButton2.Checked = !radioButton1.Checked;
             Configuration = await LoadConfiguration();
             PerformUpgrade();
             // Loads the catalogue off the UI thread. It holds _imageListViewLock for the whole

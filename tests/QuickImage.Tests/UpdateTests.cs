@@ -20,15 +20,6 @@ namespace QuickImage.Tests
         /// shadow-copies QuickImage.exe away from the ntdll stand-in built beside it, so the
         /// stand-in goes beside the copy too.
         /// </summary>
-        static UpdateTests()
-        {
-            var copy = Path.GetDirectoryName(typeof(Form1).Assembly.Location);
-            if (copy != AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))
-            {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libntdll-standin.so"), Path.Combine(copy, "libntdll-standin.so"), true);
-            }
-        }
-
         [Fact]
         public async Task AtStartTheProgramsOwnWindowOffersTheNewerVersionWithItsNotesAndInstallAnswersOnce()
         {
