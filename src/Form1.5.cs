@@ -295,12 +295,16 @@ namespace QuickImage
 
         private async void imageListView_AfterLabelEdit(object sender, LabelEditEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(e.Label))
+            // Mono's label edit box is multiline: the Enter that ends the edit comes in the label.
+            // An unchanged name is no rename: copying a file onto itself empties it under Mono.
+            var label = e.Label?.TrimEnd('\r', '\n');
+            if (string.IsNullOrWhiteSpace(label) || label == imageListView.Items[e.Item].Text)
             {
+                e.CancelEdit = true;
                 return;
             }
 
-            await RenameImageAsync(imageListView.Items[e.Item], e.Label, _cancellationToken);
+            await RenameImageAsync(imageListView.Items[e.Item], label, _cancellationToken);
         }
 
         private void relocateToolStripMenuItem_Click(object sender, EventArgs e)
