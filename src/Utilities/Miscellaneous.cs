@@ -42,8 +42,11 @@ namespace QuickImage.Utilities
         /// </summary>
         public static async Task CopyFileAsync(Stream source, string destination, CancellationToken cancellationToken)
         {
-            using (var destinationStream = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize, true))
+            // Emptied only once open: Mono's FileMode.Create empties a file before it finds it in
+            // use (say, as the source of this very copy), where Windows refuses it untouched.
+            using (var destinationStream = new FileStream(destination, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, BufferSize, true))
             {
+                destinationStream.SetLength(0);
                 await source.CopyToAsync(destinationStream, BufferSize, cancellationToken);
             }
         }
