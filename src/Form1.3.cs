@@ -249,6 +249,14 @@ namespace QuickImage
                     // an existing file of that name.
                     var file = Path.Combine(directory, withoutExtension + @"." + extension);
 
+                    // A file that already has the extension stays as it is: the FileMode.Create
+                    // below would empty it before it is read, and the delete would remove it.
+                    if (string.Equals(file, item.Name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        progress.Report(new ImageListViewItemProgressSuccess<(ListViewItem listViewItem, QuickImage.Database.QuickImage quickImage)>((item, quickImage)));
+                        continue;
+                    }
+
                     using FileStream fileStream = new FileStream(file, FileMode.Create, FileAccess.Write);
 
                     // Only jpg, png, bmp and gif are written; any other extension leaves the
