@@ -424,7 +424,7 @@ namespace QuickImage
         {
             using (var imageMemoryStream = new MemoryStream(e.ImageBytes))
             {
-                using (var fileStream = new FileStream(e.FileName, FileMode.OpenOrCreate, FileAccess.Write))
+                using (var fileStream = new FileStream(e.FileName, FileMode.Create, FileAccess.Write))
                 {
                     await imageMemoryStream.CopyToAsync(fileStream);
                 }
@@ -442,7 +442,7 @@ namespace QuickImage
             {
                 using (var imageMemoryStream = new MemoryStream(e.ImageBytes))
                 {
-                    using (var fileStream = new FileStream(e.FileName, FileMode.OpenOrCreate, FileAccess.Write))
+                    using (var fileStream = new FileStream(e.FileName, FileMode.Create, FileAccess.Write))
                     {
                         await imageMemoryStream.CopyToAsync(fileStream);
                     }
