@@ -127,12 +127,13 @@ namespace QuickImage
         }
 
         /// <summary>
-        /// The picture box gets its own copy of the decoded bitmap, so no stream stays open.
+        /// The picture box gets its own copy of the decoded bitmap, so no stream stays open. PNG,
+        /// as libgdiplus misdraws the 8-bit BMP that ImageMagick writes for an image of few colours.
         /// </summary>
         private void RefreshPicture()
         {
             Bitmap bitmap;
-            using (var memoryStream = new MemoryStream(_image.ToByteArray(MagickFormat.Bmp)))
+            using (var memoryStream = new MemoryStream(_image.ToByteArray(MagickFormat.Png)))
             using (var decoded = new Bitmap(memoryStream))
             {
                 bitmap = new Bitmap(decoded);
