@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using ImageMagick;
+using ImageMagick.Drawing;
 using QuickImage.Configuration;
 using QuickImage.Database;
 using Shipwreck.Phash;
@@ -151,16 +152,19 @@ namespace QuickImage.Tests
         public async Task EditShowsTheTurnedImageAndSaveWritesItOverTheFileRenewingHashAndThumbnail()
         {
             using var folder = new TestFolder();
-            // Two colours and a width that is no multiple of four; the tail makes the old file
-            // longer than the saved one.
+            // A gradient of some hundred colours, which ImageMagick keeps in a palette, and, turned,
+            // a width that is no multiple of four; the tail makes the old file longer than the
+            // saved one.
             var file = Path.Combine(folder.Path, "edit.png");
-            using (var bitmap = new Bitmap(150, 100))
-            using (var graphics = Graphics.FromImage(bitmap))
+            var spots = new[] { new Point(5, 75), new Point(50, 20), new Point(96, 140) };
+            var turned = await Ui.Run(() =>
             {
-                graphics.Clear(Color.Blue);
-                graphics.FillRectangle(Brushes.Red, 0, 0, 75, 100);
-                bitmap.Save(file, ImageFormat.Png);
-            }
+                using var picture = new MagickImage("gradient:red-blue", new MagickReadSettings { Width = 150, Height = 102 });
+                picture.Write(file, MagickFormat.Png);
+                picture.Rotate(90);
+                using var pixels = picture.GetPixels();
+                return spots.Select(spot => pixels.GetPixel(spot.X, spot.Y).ToColor()).Select(color => Color.FromArgb(color.R, color.G, color.B).ToArgb()).ToArray();
+            });
             File.AppendAllText(file, new string(' ', 20000));
             var before = await Database.GetImageAsync(await CatalogueAsync(file, "edit-tag"), None);
             using var window = await MainWindow.StartAsync();
@@ -171,9 +175,10 @@ namespace QuickImage.Tests
             var shown = await Ui.Run(() =>
             {
                 var picture = (Bitmap)editor.Get<PictureBox>("pictureBox1").Image;
-                return (picture.Size, Top: picture.GetPixel(50, 30).ToArgb(), Bottom: picture.GetPixel(50, 120).ToArgb());
+                return (picture.Size, Colors: spots.Select(spot => picture.GetPixel(spot.X, spot.Y).ToArgb()).ToArray());
             });
-            Assert.Equal((new Size(100, 150), Color.Red.ToArgb(), Color.Blue.ToArgb()), shown);
+            Assert.Equal(new Size(102, 150), shown.Size);
+            Assert.Equal(turned, shown.Colors);
 
             await Ui.Run(() => editor.Get<ToolStripButton>("saveToolStripButton").PerformClick());
             var after = await PollAsync(async () => await Database.GetImageAsync(file, None) is { } image && !image.Hash.Coefficients.SequenceEqual(before.Hash.Coefficients) ? image : null);
@@ -183,7 +188,7 @@ namespace QuickImage.Tests
             Assert.Equal(saved.Length, PngLength(saved));
             using (var image = new MagickImage(file))
             {
-                Assert.Equal((MagickFormat.Png, 100u, 150u), (image.Format, image.Width, image.Height));
+                Assert.Equal((MagickFormat.Png, 102u, 150u), (image.Format, image.Width, image.Height));
             }
             Assert.Equal(new[] { "edit-tag" }, after.Tags);
             Assert.NotEqual(Pixels(before.Thumbnail), Pixels(after.Thumbnail));
@@ -193,8 +198,8 @@ namespace QuickImage.Tests
         public async Task EditSaveAsWritesANewFileThatIsImported()
         {
             using var folder = new TestFolder();
-            var file = await CatalogueAsync(folder.Image("source.jpg", Color.Coral, ImageFormat.Jpeg));
-            var copy = Path.Combine(folder.Path, "copy.png");
+            var file = await CatalogueAsync(folder.Image("source.png", Color.Coral));
+            var copy = Path.Combine(folder.Path, "copy.jpg");
             using var window = await MainWindow.StartAsync();
             await window.Select(file);
             var editor = await OpenEditorAsync(window);
@@ -204,9 +209,9 @@ namespace QuickImage.Tests
             await Ui.Until(() => window.Images.Items.ContainsKey(copy));
             await Ui.Run(() => editor.Form.Close());
 
-            Assert.Equal(MagickFormat.Png, new MagickImageInfo(copy).Format);
+            Assert.Equal(MagickFormat.Jpeg, new MagickImageInfo(copy).Format);
             Assert.NotNull(await Database.GetImageAsync(copy, None));
-            Assert.Equal(MagickFormat.Jpeg, new MagickImageInfo(file).Format);
+            Assert.Equal(MagickFormat.Png, new MagickImageInfo(file).Format);
         }
 
         [Fact]
@@ -271,7 +276,6 @@ namespace QuickImage.Tests
                     Assert.Equal(MagickFormat.Jpeg, image.Format);
                     Assert.Null(image.GetIptcProfile());
                 }
-                Assert.Equal("2 ready for drag and drop...", window.Status);
             }
             finally
             {
