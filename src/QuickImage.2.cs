@@ -425,7 +425,7 @@ namespace QuickImage
         {
             using (var imageMemoryStream = new MemoryStream(e.ImageBytes))
             {
-                using (var fileStream = new FileStream(e.FileName, FileMode.OpenOrCreate, FileAccess.Write))
+                using (var fileStream = new FileStream(e.FileName, FileMode.Create, FileAccess.Write))
                 {
                     await imageMemoryStream.CopyToAsync(fileStream);
                 }
@@ -443,7 +443,7 @@ namespace QuickImage
             {
                 using (var imageMemoryStream = new MemoryStream(e.ImageBytes))
                 {
-                    using (var fileStream = new FileStream(e.FileName, FileMode.OpenOrCreate, FileAccess.Write))
+                    using (var fileStream = new FileStream(e.FileName, FileMode.Create, FileAccess.Write))
                     {
                         await imageMemoryStream.CopyToAsync(fileStream);
                     }
