@@ -247,8 +247,8 @@ namespace QuickImage.Tests
         public async Task DragOutOffersRenamedConvertedAndStrippedCopiesAndLeavesTheOriginals()
         {
             using var folder = new TestFolder();
-            var png = await CatalogueAsync(Keywords(folder.Image("drag.png", Color.Red), "out-a"));
-            var jpeg = await CatalogueAsync(Keywords(folder.Image("drag.jpg", Color.Blue, ImageFormat.Jpeg), "out-b"));
+            var png = await CatalogueAsync(TestFolder.WriteKeywords(folder.Image("drag.png", Color.Red), "out-a"));
+            var jpeg = await CatalogueAsync(TestFolder.WriteKeywords(folder.Image("drag.jpg", Color.Blue, ImageFormat.Jpeg), "out-b"));
             var originals = new[] { File.ReadAllBytes(png), File.ReadAllBytes(jpeg) };
             using var window = await MainWindow.StartAsync();
             window.Form.Configuration.OutboundDragDrop = new OutboundDragDrop
@@ -354,23 +354,6 @@ namespace QuickImage.Tests
         private static async Task<string> CatalogueAsync(string file, params string[] tags)
         {
             Assert.True(await Database.AddImageAsync(file, new Digest { Coefficients = new byte[] { 1, 2, 3 } }, tags, new Bitmap(128, 128), None));
-            return file;
-        }
-
-        /// <summary>
-        /// Writes IPTC keywords into the file.
-        /// </summary>
-        private static string Keywords(string file, params string[] keywords)
-        {
-            Ui.Run(() => { }).Wait();
-            using var image = new MagickImage(file);
-            var profile = new IptcProfile();
-            foreach (var keyword in keywords)
-            {
-                profile.SetValue(IptcTag.Keyword, keyword);
-            }
-            image.SetProfile(profile);
-            image.Write(file);
             return file;
         }
 

@@ -113,7 +113,7 @@ namespace QuickImage.Tests
         {
             using var folder = new TestFolder();
             var file = await Catalogue(folder.Image("strip.jpg", Color.Orange, ImageFormat.Jpeg), "strip-a", "strip-b");
-            WriteKeywords(file, "strip-a", "strip-b");
+            TestFolder.WriteKeywords(file, "strip-a", "strip-b");
             using var window = await MainWindow.StartAsync();
             await SelectAsync(window, file);
 
@@ -130,7 +130,7 @@ namespace QuickImage.Tests
         {
             using var folder = new TestFolder();
             var file = await Catalogue(folder.Image("sync.jpg", Color.Purple, ImageFormat.Jpeg), "sync-catalogue");
-            WriteKeywords(file, "sync-file");
+            TestFolder.WriteKeywords(file, "sync-file");
             using var window = await MainWindow.StartAsync();
             await SelectAsync(window, file);
 
@@ -196,18 +196,6 @@ namespace QuickImage.Tests
         {
             using var image = new MagickImage(file);
             return image.GetIptcProfile()?.GetAllValues(IptcTag.Keyword).Select(value => value.Value).ToArray() ?? new string[0];
-        }
-
-        private static void WriteKeywords(string file, params string[] keywords)
-        {
-            using var image = new MagickImage(file);
-            var profile = new IptcProfile();
-            foreach (var keyword in keywords)
-            {
-                profile.SetValue(IptcTag.Keyword, keyword);
-            }
-            image.SetProfile(profile);
-            image.Write(file);
         }
 
         /// <summary>

@@ -182,6 +182,23 @@ namespace QuickImage.Tests
             return file;
         }
 
+        /// <summary>
+        /// Writes IPTC keywords into the file, once the window thread has loaded Magick.NET.
+        /// </summary>
+        public static string WriteKeywords(string file, params string[] keywords)
+        {
+            Ui.Run(() => { }).Wait();
+            using var image = new ImageMagick.MagickImage(file);
+            var profile = new ImageMagick.IptcProfile();
+            foreach (var keyword in keywords)
+            {
+                profile.SetValue(ImageMagick.IptcTag.Keyword, keyword);
+            }
+            image.SetProfile(profile);
+            image.Write(file);
+            return file;
+        }
+
         public void Dispose()
         {
             try
