@@ -319,7 +319,7 @@ namespace QuickImage
         {
             // Items without a drop-down are left as they are, so only menu items that have
             // submenus get toggled.
-            if (!item.HasDropDown)
+            if (!item.HasDropDownItems)
                 return;
 
             switch (menuItemsToggleOperation)
