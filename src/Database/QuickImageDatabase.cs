@@ -1244,7 +1244,9 @@ namespace QuickImage.Database
                 using var imageCollection = new MagickImageCollection();
                 await imageCollection.ReadAsync(file, new MagickReadSettings { FrameIndex = 0, FrameCount = 1 }, cancellationToken);
                 using var bitmapMemoryStream = new MemoryStream();
-                await imageCollection[0].WriteAsync(bitmapMemoryStream, MagickFormat.Bmp, cancellationToken);
+                // PNG rather than BMP: Mono's libgdiplus cannot read the BMP with alpha that
+                // ImageMagick writes for images with transparency.
+                await imageCollection[0].WriteAsync(bitmapMemoryStream, MagickFormat.Png, cancellationToken);
                 bitmapMemoryStream.Position = 0;
                 Digest hash;
                 using (var hashBitmap = Image.FromStream(bitmapMemoryStream))
