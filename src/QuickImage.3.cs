@@ -149,8 +149,10 @@ namespace QuickImage
             BufferBlock<string> outputBlock = new BufferBlock<string>(new ExecutionDataflowBlockOptions { CancellationToken = _cancellationToken });
 
             // Links are tried in the order made here: conversion wins over copying, and copying
-            // wins over plain import. Each transform's second link, to a null target, takes
-            // whatever the output block declines, so no result is left waiting in a transform.
+            // wins over plain import, which takes whatever the others decline (such as a type
+            // excluded from conversion), so no drop is left waiting in the buffer. Each
+            // transform's second link, to a null target, takes whatever the output block
+            // declines, so no result is left waiting in a transform.
             using (inputBlock.LinkTo(
                        transformBlock,
                        tuple => Configuration.InboundDragDrop.ConvertOnDragDrop
@@ -161,10 +163,7 @@ namespace QuickImage
             using (inputBlock.LinkTo(copyTransformBlock, tuple => Configuration.InboundDragDrop.CopyOnDragDrop))
             using (copyTransformBlock.LinkTo(outputBlock))
             using (copyTransformBlock.LinkTo(DataflowBlock.NullTarget<string>()))
-            using (inputBlock.LinkTo(
-                       importTransformBlock,
-                       tuple => !Configuration.InboundDragDrop.ConvertOnDragDrop
-                                && !Configuration.InboundDragDrop.CopyOnDragDrop))
+            using (inputBlock.LinkTo(importTransformBlock))
             using (importTransformBlock.LinkTo(outputBlock))
             using (importTransformBlock.LinkTo(DataflowBlock.NullTarget<string>()))
             {
