@@ -63,14 +63,15 @@ namespace QuickImage
         }
 
         /// <summary>
-        /// Loops playback by rebuilding the media and replaying it. The replay goes through
-        /// InvokeIfRequired so it runs on the view's thread.
+        /// Loops playback by rebuilding the media and replaying it. The replay is posted to the
+        /// view's thread without waiting: LibVLC raises this event on its own thread, and a player
+        /// call that this thread waits for never returns.
         /// </summary>
         private void MediaPlayer_EndReached(object sender, EventArgs e)
         {
             _media?.Dispose();
             _media = new Media(_libVLC, _fileName);
-            videoView1.InvokeIfRequired(view => { view.MediaPlayer.Play(_media); });
+            videoView1.BeginInvoke(new Action(() => { videoView1.MediaPlayer.Play(_media); }));
         }
 
         private async void ImagePreviewForm_Load(object sender, EventArgs e)
