@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -40,25 +39,8 @@ namespace QuickImage.Utilities.Controls
 
         public void SetCollapsed(ListViewGroup group, bool collapsed)
         {
-            // Groups removed from the list (the list is regrouped on every load) are forgotten.
-            foreach (var stale in _collapsed.Keys.Where(key => key != group && key.ListView != this).ToList())
-            {
-                _collapsed.Remove(stale);
-            }
-
             _collapsed[group] = collapsed;
             ApplyCollapsed(group, collapsed);
-        }
-
-        protected override void OnHandleCreated(EventArgs e)
-        {
-            base.OnHandleCreated(e);
-
-            // A recreated handle has fresh native groups, so the stored states are applied again.
-            foreach (var pair in _collapsed)
-            {
-                ApplyCollapsed(pair.Key, pair.Value);
-            }
         }
 
         protected override void WndProc(ref Message m)
