@@ -98,7 +98,7 @@ namespace QuickImage.Tests
             {
                 case ".png": File.Copy(png, file); break;
                 case ".jpg": folder.Image(name, Color.Red, ImageFormat.Jpeg); break;
-                case ".mp4": Video(png, file); break;
+                case ".mp4": folder.Video(name, png); break;
                 default: File.WriteAllText(file, "Some notes, not a picture.\n"); break;
             }
             var database = new QuickImageDatabase(None);
@@ -162,19 +162,6 @@ namespace QuickImage.Tests
                 files.Add(image.File);
             }
             return files;
-        }
-
-        /// <summary>
-        /// A one-second MP4 of the picture, made with ffmpeg.
-        /// </summary>
-        internal static void Video(string picture, string file)
-        {
-            using var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-nostdin -loglevel error -y -loop 1 -i \"{picture}\" -t 1 -pix_fmt yuv420p \"{file}\"")
-            {
-                UseShellExecute = false
-            });
-            ffmpeg.WaitForExit();
-            Assert.Equal(0, ffmpeg.ExitCode);
         }
     }
 }

@@ -27,7 +27,7 @@ namespace QuickImage.Tests
             using var folder = new TestFolder();
             var png = folder.Image("red.png", Color.Red);
             var jpeg = folder.Image("green.jpg", Color.Green, ImageFormat.Jpeg);
-            var video = Video(folder, "clip.mp4");
+            var video = folder.Video("clip.mp4", folder.Image("frame.png", Color.Red));
             var text = Path.Combine(folder.Path, "notes.txt");
             File.WriteAllText(text, "just text");
             using var window = await MainWindow.StartAsync();
@@ -346,20 +346,20 @@ namespace QuickImage.Tests
         {
             using var folder = new TestFolder();
             var png = folder.Image("shown.png", Color.Red);
-            var video = Video(folder, "played.mp4");
+            var video = folder.Video("played.mp4", folder.Image("still.png", Color.Blue));
             using var window = await MainWindow.StartAsync();
             await Import(window, png, video);
 
             var preview = await DoubleClick(window, png);
-            await Ui.Until(() => Field<PictureBox>(preview, "pictureBox1").ImageLocation == png);
+            await Ui.Until(() => Ui.Field<PictureBox>(preview, "pictureBox1").ImageLocation == png);
             await Close(window, preview);
 
             preview = await DoubleClick(window, video);
-            var player = Field<LibVLCSharp.WinForms.VideoView>(preview, "videoView1");
+            var player = Ui.Field<LibVLCSharp.WinForms.VideoView>(preview, "videoView1");
             await Ui.Until(() => player.MediaPlayer?.IsPlaying == true);
-            var media = Field<object>(preview, "_media");
+            var media = Ui.Field<object>(preview, "_media");
             // The one-second clip ends and is played again, and the preview still answers.
-            await Ui.Until(() => Field<object>(preview, "_media") != media && player.MediaPlayer.IsPlaying);
+            await Ui.Until(() => Ui.Field<object>(preview, "_media") != media && player.MediaPlayer.IsPlaying);
             Assert.True(preview.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(10000));
             await Close(window, preview);
         }
@@ -428,21 +428,7 @@ namespace QuickImage.Tests
             await Ui.Until(() => window.Get<PreviewForm>("_previewForm") == null);
         }
 
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-
         private static bool Colourful(Bitmap bitmap) => Enumerable.Range(0, bitmap.Width * bitmap.Height)
             .Select(i => bitmap.GetPixel(i % bitmap.Width, i / bitmap.Width)).Any(pixel => pixel.GetSaturation() > 0.5f && pixel.GetBrightness() > 0.2f);
-
-        /// <summary>
-        /// A one-second colour test video made with ffmpeg.
-        /// </summary>
-        private static string Video(TestFolder folder, string name)
-        {
-            var file = Path.Combine(folder.Path, name);
-            using var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -f lavfi -i testsrc=duration=1:size=160x120:rate=10 -pix_fmt yuv420p \"{file}\"") { UseShellExecute = false });
-            ffmpeg.WaitForExit();
-            return file;
-        }
     }
 }

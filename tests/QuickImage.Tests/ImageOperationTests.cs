@@ -268,7 +268,7 @@ namespace QuickImage.Tests
                 await Ui.Until(InDrag);
 
                 // Read while the drag loop runs: what the drop target would get.
-                var offered = await Ui.Run(() => (string[])((IDataObject)Field(Field(Dnd, "drag_data"), "Data")).GetData(DataFormats.FileDrop));
+                var offered = await Ui.Run(() => (string[])((IDataObject)Ui.Field<object>(Ui.Field<object>(Dnd, "drag_data"), "Data")).GetData(DataFormats.FileDrop));
                 Assert.Equal(copies.OrderBy(copy => copy), offered.OrderBy(copy => copy));
                 foreach (var copy in copies)
                 {
@@ -380,7 +380,7 @@ namespace QuickImage.Tests
 
             public EditorForm Form { get; }
 
-            public T Get<T>(string name) => (T)Field(Form, name);
+            public T Get<T>(string name) => Ui.Field<T>(Form, name);
         }
 
         /// <summary>
@@ -397,9 +397,6 @@ namespace QuickImage.Tests
 
         private static object Invoke(object target, string method, params object[] arguments) =>
             target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, arguments);
-
-        private static object Field(object target, string name) =>
-            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 
         private static void Raise(object target, string method, EventArgs e) =>
             target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { e.GetType() }, null).Invoke(target, new object[] { e });

@@ -33,7 +33,7 @@ namespace QuickImage.Tests
             {
                 case ".png": File.Copy(png, file); break;
                 case ".jpg": File.Copy(folder.Image("source.jpg", Color.Blue, ImageFormat.Jpeg), file); break;
-                case ".mp4": CatalogueDatabaseTests.Video(png, Path.Combine(folder.Path, name)); File.Copy(Path.Combine(folder.Path, name), file); break;
+                case ".mp4": File.Copy(folder.Video(name, png), file); break;
                 default: File.WriteAllText(file, "Some notes, not a picture.\n"); break;
             }
             var magicMime = new MagicMime(new FileMutex());

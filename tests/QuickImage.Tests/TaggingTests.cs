@@ -54,12 +54,12 @@ namespace QuickImage.Tests
             await SelectAsync(window, target);
 
             await ClickTagAsync(window, "click-tag");
-            await UntilAsync(async () => (await TagsAsync(target)).SequenceEqual(new[] { "click-tag" }));
+            await Ui.Until(async () => (await TagsAsync(target)).SequenceEqual(new[] { "click-tag" }));
             Assert.Equal(new[] { "click-tag" }, Keywords(target));
             Assert.True(await Ui.Run(() => window.TagList.Items["click-tag"].Checked));
 
             await ClickTagAsync(window, "click-tag");
-            await UntilAsync(async () => (await TagsAsync(target)).Length == 0);
+            await Ui.Until(async () => (await TagsAsync(target)).Length == 0);
             Assert.Empty(Keywords(target));
             Assert.False(await Ui.Run(() => window.TagList.Items["click-tag"].Checked));
             Assert.Equal(new[] { "click-tag" }, await TagsAsync(tagged));
@@ -77,7 +77,7 @@ namespace QuickImage.Tests
             await TypeTagsAsync(window, " , ");
             await TypeTagsAsync(window, "box-one, \"box-two,three\"");
 
-            await UntilAsync(async () => (await TagsAsync(file)).Length == 2);
+            await Ui.Until(async () => (await TagsAsync(file)).Length == 2);
             Assert.Equal(new[] { "box-one", "box-two,three" }, await TagsAsync(file));
             Assert.Equal(new[] { "box-one", "box-two,three" }, Keywords(file).OrderBy(keyword => keyword, StringComparer.Ordinal));
             await Ui.Until(() => window.TagList.Items["box-one"]?.Checked == true && window.TagList.Items["box-two,three"]?.Checked == true);
@@ -119,7 +119,7 @@ namespace QuickImage.Tests
 
             await ClickMenuAsync(window, file, "removeTagsToolStripMenuItem");
 
-            await UntilAsync(async () => (await TagsAsync(file)).Length == 0);
+            await Ui.Until(async () => (await TagsAsync(file)).Length == 0);
             using var image = new MagickImage(file);
             Assert.Null(image.GetIptcProfile());
             await Ui.Until(() => !window.TagList.Items["strip-a"].Checked && !window.TagList.Items["strip-b"].Checked);
@@ -136,7 +136,7 @@ namespace QuickImage.Tests
 
             await ClickMenuAsync(window, file, "synchronizeTagsToolStripMenuItem");
 
-            await UntilAsync(async () => (await TagsAsync(file)).Length == 2);
+            await Ui.Until(async () => (await TagsAsync(file)).Length == 2);
             Assert.Equal(new[] { "sync-catalogue", "sync-file" }, await TagsAsync(file));
             Assert.Equal(new[] { "sync-catalogue", "sync-file" }, Keywords(file));
             await window.IdleAsync();
@@ -159,7 +159,7 @@ namespace QuickImage.Tests
             await ClickMenuAsync(window, first, "balanceTagsToolStripMenuItem");
 
             var union = new[] { "balance-a", "balance-b", "balance-both" };
-            await UntilAsync(async () => (await TagsAsync(first)).Length == 3 && (await TagsAsync(second)).Length == 3);
+            await Ui.Until(async () => (await TagsAsync(first)).Length == 3 && (await TagsAsync(second)).Length == 3);
             Assert.Equal(union, await TagsAsync(first));
             Assert.Equal(union, await TagsAsync(second));
             Assert.Equal(union, Keywords(second).OrderBy(keyword => keyword, StringComparer.Ordinal));
@@ -177,7 +177,7 @@ namespace QuickImage.Tests
 
             await ClickMenuAsync(window, file, "ocrToolStripMenuItem");
 
-            await UntilAsync(async () => (await TagsAsync(file)).Contains("HELLO"), 120);
+            await Ui.Until(async () => (await TagsAsync(file)).Contains("HELLO"), 120);
             await Ui.Until(() => window.TagList.Items["HELLO"]?.Checked == true);
             // The list lock is given back, so the next operation runs.
             await window.IdleAsync();
@@ -250,15 +250,5 @@ namespace QuickImage.Tests
             window.Get<ToolStripMenuItem>(menuItem).PerformClick();
             menu.Close();
         });
-
-        private static async Task UntilAsync(Func<Task<bool>> condition, int seconds = 30)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!await condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the catalogue.");
-                await Task.Delay(100);
-            }
-        }
     }
 }

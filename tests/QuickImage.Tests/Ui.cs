@@ -62,12 +62,20 @@ namespace QuickImage.Tests
         public static Task Run(Action action) => Run(() => { action(); return true; });
 
         /// <summary>
+        /// A private field of a window or other object.
+        /// </summary>
+        public static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+
+        /// <summary>
         /// Polls the condition on the window thread until it holds.
         /// </summary>
-        public static async Task Until(Func<bool> condition, int seconds = 30)
+        public static Task Until(Func<bool> condition, int seconds = 30) => Until(() => Run(condition), seconds);
+
+        public static async Task Until(Func<Task<bool>> condition, int seconds = 30)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!await Run(condition))
+            while (!await condition())
             {
                 Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the window.");
                 await Task.Delay(100);
@@ -179,6 +187,21 @@ namespace QuickImage.Tests
                 }
             }
             bitmap.Save(file, format ?? ImageFormat.Png);
+            return file;
+        }
+
+        /// <summary>
+        /// A one-second MP4 of the picture, made with ffmpeg.
+        /// </summary>
+        public string Video(string name, string picture)
+        {
+            var file = System.IO.Path.Combine(Path, name);
+            using var ffmpeg = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ffmpeg", $"-nostdin -loglevel error -y -loop 1 -i \"{picture}\" -t 1 -pix_fmt yuv420p \"{file}\"")
+            {
+                UseShellExecute = false
+            });
+            ffmpeg.WaitForExit();
+            Assert.Equal(0, ffmpeg.ExitCode);
             return file;
         }
 

@@ -28,10 +28,10 @@ namespace QuickImage.Tests
             using var window = await MainWindow.StartAsync();
 
             var offer = await OpenedOffer("99.0.0");
-            var notes = Private<TextBox>(offer, "_releaseNotes");
+            var notes = Ui.Field<TextBox>(offer, "_releaseNotes");
             await Ui.Until(() => notes.Text.Contains("Release notes for version 99.0.0"));
 
-            var install = Private<Button>(offer, "_installButton");
+            var install = Ui.Field<Button>(offer, "_installButton");
             await Ui.Run(() => install.PerformClick());
             await Ui.Run(() => install.PerformClick());
 
@@ -53,7 +53,7 @@ namespace QuickImage.Tests
             var offer = await OpenedOffer("98.0.0");
             if (button != null)
             {
-                await Ui.Run(() => Private<Button>(offer, button).PerformClick());
+                await Ui.Run(() => Ui.Field<Button>(offer, button).PerformClick());
             }
             await Ui.Run(() => offer.Close());
 
@@ -87,7 +87,6 @@ namespace QuickImage.Tests
 
         private static string[] Lines(MainWindow window, string text) => window.Get<LogMemorySink>("_memorySink").Events.Where(line => line.Contains(text)).ToArray();
 
-        private static T Private<T>(object target, string field) => (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
         private static int ClosedPort()
         {

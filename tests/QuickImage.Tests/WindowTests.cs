@@ -84,7 +84,7 @@ namespace QuickImage.Tests
 
             await window.Call("viewLogsToolStripMenuItem_Click", null, EventArgs.Empty);
             var logs = window.Get<ViewLogsForm>("_viewLogsForm");
-            var text = Private<TextBox>(logs, "textBox1");
+            var text = Ui.Field<TextBox>(logs, "textBox1");
             await Ui.Until(() => text.Text.Contains("[INF] before the window log-mark-1"));
 
             await Task.Run(() => Serilog.Log.Warning("from another thread {Mark}", "log-mark-2"));
@@ -99,7 +99,7 @@ namespace QuickImage.Tests
             await window.Call("viewLogsToolStripMenuItem_Click", null, EventArgs.Empty);
             var again = window.Get<ViewLogsForm>("_viewLogsForm");
             Assert.NotSame(logs, again);
-            Assert.Contains("log-mark-2", await Ui.Run(() => Private<TextBox>(again, "textBox1").Text));
+            Assert.Contains("log-mark-2", await Ui.Run(() => Ui.Field<TextBox>(again, "textBox1").Text));
             await Ui.Run(() => again.Close());
         }
 
@@ -111,13 +111,13 @@ namespace QuickImage.Tests
             await window.Call("aboutToolStripMenuItem_Click", null, EventArgs.Empty);
             var about = window.Get<AboutForm>("_aboutForm");
             Assert.True(await Ui.Run(() => about.Visible));
-            Assert.Equal("QuickImage", await Ui.Run(() => Private<Label>(about, "productLabel").Text));
-            Assert.Equal("Version " + typeof(Form1).Assembly.GetName().Version, await Ui.Run(() => Private<Label>(about, "versionLabel").Text));
+            Assert.Equal("QuickImage", await Ui.Run(() => Ui.Field<Label>(about, "productLabel").Text));
+            Assert.Equal("Version " + typeof(Form1).Assembly.GetName().Version, await Ui.Run(() => Ui.Field<Label>(about, "versionLabel").Text));
 
             await window.Call("aboutToolStripMenuItem_Click", null, EventArgs.Empty);
             Assert.Same(about, window.Get<AboutForm>("_aboutForm"));
 
-            await Ui.Run(() => Private<Button>(about, "okButton").PerformClick());
+            await Ui.Run(() => Ui.Field<Button>(about, "okButton").PerformClick());
             Assert.Null(window.Get<AboutForm>("_aboutForm"));
             await window.Call("aboutToolStripMenuItem_Click", null, EventArgs.Empty);
             var again = window.Get<AboutForm>("_aboutForm");
@@ -211,7 +211,7 @@ namespace QuickImage.Tests
         /// </summary>
         private static void SetInGrid(SettingsForm settings, string group, string property, object value)
         {
-            var grid = Private<PropertyGrid>(settings, "propertyGrid1");
+            var grid = Ui.Field<PropertyGrid>(settings, "propertyGrid1");
             var root = grid.SelectedGridItem;
             while (root.Parent != null)
             {
@@ -225,7 +225,6 @@ namespace QuickImage.Tests
 
         private static IEnumerable<GridItem> Flatten(GridItem item) => new[] { item }.Concat(item.GridItems.Cast<GridItem>().SelectMany(Flatten));
 
-        private static T Private<T>(object target, string field) => (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
         /// <summary>
         /// Puts the user application directory's matching files back as they were, since the test
