@@ -127,6 +127,7 @@ namespace QuickImage
             public BufferBlock<string> outputBlock;
             public HashSet<string> files;
             public DataObject data;
+            public long timestamp;
 
             /// <summary>
             /// Returns (source path, temp directory, new base name, MIME type, original extension);
@@ -151,9 +152,9 @@ namespace QuickImage
                 var path = Path.GetTempPath();
                 var name = Path.GetFileNameWithoutExtension(item.Name);
 
-                // With renaming on, copies get a new base name in the temp directory; two files
-                // renamed by timestamp in the same second get the same name, e.g. 1700000000.jpg
-                // for both.
+                // With renaming on, copies get a new base name in the temp directory; copies of one
+                // drag renamed by timestamp take successive seconds, e.g. 1700000000.jpg and
+                // 1700000001.jpg, so none is written over.
                 if (this.mainForm.Configuration.OutboundDragDrop.RenameOnDragDrop)
                 {
                     switch (this.mainForm.Configuration.OutboundDragDrop.DragDropRenameMethod)
@@ -164,7 +165,8 @@ namespace QuickImage
                             name = string.Join(string.Empty, Enumerable.Repeat(0, 5).Select(this.NextRandomLetter));
                             break;
                         case DragDropRenameMethod.Timestamp:
-                            name = $"{DateTimeOffset.Now.ToUnixTimeSeconds()}";
+                            this.timestamp = Math.Max(DateTimeOffset.Now.ToUnixTimeSeconds(), this.timestamp + 1);
+                            name = $"{this.timestamp}";
                             break;
                     }
                 }

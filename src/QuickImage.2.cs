@@ -170,11 +170,11 @@ namespace QuickImage
                 {
                     _listViewItemProgress.ProgressChanged -= OnSyncTagListView;
                 }
-                // A click on the label does not toggle the check box by itself, so it is toggled
-                // here to match the tag change just applied.
+                // A click on the label does not toggle the check box by itself, so it is set here
+                // to match the tag change just applied; the progress reports may have set it already.
                 if (hitTest.Location == ListViewHitTestLocations.Label)
                 {
-                    hitTest.Item.Checked = !hitTest.Item.Checked;
+                    hitTest.Item.Checked = false;
                 }
                 return;
             }
@@ -190,7 +190,7 @@ namespace QuickImage
             }
             if (hitTest.Location == ListViewHitTestLocations.Label)
             {
-                hitTest.Item.Checked = !hitTest.Item.Checked;
+                hitTest.Item.Checked = true;
             }
         }
 

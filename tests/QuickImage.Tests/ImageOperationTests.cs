@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -328,22 +329,29 @@ namespace QuickImage.Tests
             {
                 form.Configuration.OutboundDragDrop = new OutboundDragDrop { RenameOnDragDrop = rename, DragDropRenameMethod = method };
                 var start = DateTimeOffset.Now.ToUnixTimeSeconds();
-                var task = (Task)Invoke(state, "ScanItemAsync", new ListViewItem("scan.png") { Name = file });
-                await task;
-                var (source, path, name, mime, extension) = ((string, string, string, string, string))task.GetType().GetProperty("Result").GetValue(task);
+                var names = new List<string>();
+                // Three items of one drag, scanned within the same second.
+                for (var i = 0; i < 3; i++)
+                {
+                    var task = (Task)Invoke(state, "ScanItemAsync", new ListViewItem("scan.png") { Name = file });
+                    await task;
+                    var (source, path, name, mime, extension) = ((string, string, string, string, string))task.GetType().GetProperty("Result").GetValue(task);
+                    Assert.Equal((file, Path.GetTempPath(), "image/png", ".png"), (source, path, mime, extension));
+                    names.Add(name);
+                }
 
-                Assert.Equal((file, Path.GetTempPath(), "image/png", ".png"), (source, path, mime, extension));
                 if (!rename)
                 {
-                    Assert.Equal("scan", name);
+                    Assert.All(names, name => Assert.Equal("scan", name));
                 }
                 else if (method == DragDropRenameMethod.Random)
                 {
-                    Assert.Matches("^[a-z]{5}$", name);
+                    Assert.All(names, name => Assert.Matches("^[a-z]{5}$", name));
                 }
                 else
                 {
-                    Assert.InRange(long.Parse(name), start, DateTimeOffset.Now.ToUnixTimeSeconds());
+                    Assert.InRange(long.Parse(names[0]), start, DateTimeOffset.Now.ToUnixTimeSeconds());
+                    Assert.Equal(3, names.Distinct().Count());
                 }
             });
         }

@@ -50,17 +50,22 @@ namespace QuickImage.Tests
             using var folder = new TestFolder();
             var tagged = await Catalogue(folder.Image("tagged.jpg", Color.Red, ImageFormat.Jpeg), "click-tag");
             var target = await Catalogue(folder.Image("target.jpg", Color.Green, ImageFormat.Jpeg));
+            var second = await Catalogue(folder.Image("second.jpg", Color.Blue, ImageFormat.Jpeg));
             using var window = await MainWindow.StartAsync();
-            await SelectAsync(window, target);
+            await SelectAsync(window, target, second);
 
             await ClickTagAsync(window, "click-tag");
-            await Ui.Until(async () => (await TagsAsync(target)).SequenceEqual(new[] { "click-tag" }));
+            await Ui.Until(async () => (await TagsAsync(target)).Length == 1 && (await TagsAsync(second)).Length == 1);
             Assert.Equal(new[] { "click-tag" }, Keywords(target));
+            Assert.Equal(new[] { "click-tag" }, Keywords(second));
+            // Lets the handler's last reports and its own setting of the mark run.
+            await Task.Delay(500);
             Assert.True(await Ui.Run(() => window.TagList.Items["click-tag"].Checked));
 
             await ClickTagAsync(window, "click-tag");
-            await Ui.Until(async () => (await TagsAsync(target)).Length == 0);
+            await Ui.Until(async () => (await TagsAsync(target)).Length == 0 && (await TagsAsync(second)).Length == 0);
             Assert.Empty(Keywords(target));
+            await Task.Delay(500);
             Assert.False(await Ui.Run(() => window.TagList.Items["click-tag"].Checked));
             Assert.Equal(new[] { "click-tag" }, await TagsAsync(tagged));
         }
