@@ -34,6 +34,9 @@ namespace QuickImage
             Tracker.Track(this);
             Configuration = await LoadConfiguration();
             PerformUpgrade();
+            // Mono raises Load while the window handle is still being made, when InvokeRequired
+            // is false on every thread, so the loader below starts only once Show has returned.
+            await Task.Yield();
             // Loads the catalogue off the UI thread. It holds _imageListViewLock for the whole
             // load, so anything else that waits on the lock, such as tag synchronization, runs
             // only after loading ends.
@@ -279,10 +282,10 @@ namespace QuickImage
             // Empty text ends the search instead of searching for nothing.
             if (string.IsNullOrEmpty(searchText))
             {
-                _searchScheduledContinuation.Schedule(TimeSpan.FromMilliseconds(250), async () => { await EndSearch(); }, _combinedSearchSelectionCancellationToken);
+                _searchScheduledContinuation.Schedule(TimeSpan.FromMilliseconds(250), async () => { await EndSearch(); }, _formTaskScheduler, _combinedSearchSelectionCancellationToken);
                 return;
             }
-            _searchScheduledContinuation.Schedule(TimeSpan.FromMilliseconds(250), searchText, async text => { await BeginSearch(text); }, _combinedSearchSelectionCancellationToken);
+            _searchScheduledContinuation.Schedule(TimeSpan.FromMilliseconds(250), searchText, async text => { await BeginSearch(text); }, _formTaskScheduler, _combinedSearchSelectionCancellationToken);
         }
 
         private void imageListView_KeyDown(object sender, KeyEventArgs e)

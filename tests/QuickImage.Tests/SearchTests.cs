@@ -41,6 +41,8 @@ namespace QuickImage.Tests
                 // Clearing the box brings every image back.
                 await Ui.Run(() => textBox.Text = string.Empty);
                 await Ui.Until(() => Shown().SequenceEqual(mine.OrderBy(name => name)));
+                // The search and its end run on the window's thread.
+                Assert.Empty(window.OffThreadStatus);
             }
             finally
             {

@@ -19,8 +19,11 @@ namespace QuickImage.Tests
             var database = new QuickImageDatabase(CancellationToken.None);
             Assert.True(await database.AddImageAsync(file, new Digest { Coefficients = new byte[] { 1, 2, 3 } }, new[] { "start-tag" }, new Bitmap(8, 8), CancellationToken.None));
 
-            using var window = await MainWindow.StartAsync();
+            // Mono raises Load while the window handle is being made; a slow Load must not let
+            // the catalogue loader touch the window from its own thread meanwhile.
+            using var window = await MainWindow.StartAsync(form => form.Load += (sender, e) => Thread.Sleep(300));
 
+            Assert.Empty(window.OffThreadStatus);
             var item = window.Item(file);
             Assert.Equal("stored.png", item.Text);
             Assert.Equal(System.IO.Path.GetDirectoryName(file), await Ui.Run(() => item.Group.Name));

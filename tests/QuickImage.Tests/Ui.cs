@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -88,21 +89,39 @@ namespace QuickImage.Tests
     /// </summary>
     public sealed class MainWindow : IDisposable
     {
-        private MainWindow(Form1 form)
+        private MainWindow(Form1 form, ConcurrentQueue<string> offThreadStatus)
         {
             Form = form;
+            OffThreadStatus = offThreadStatus;
         }
 
         public Form1 Form { get; }
 
-        public static async Task<MainWindow> StartAsync()
+        /// <summary>
+        /// Status texts set from another thread than the window's; Mono's layout of the status
+        /// strip breaks when two threads run it at once.
+        /// </summary>
+        public ConcurrentQueue<string> OffThreadStatus { get; }
+
+        public static async Task<MainWindow> StartAsync(Action<Form1> beforeShow = null)
         {
+            var offThreadStatus = new ConcurrentQueue<string>();
             var window = new MainWindow(await Ui.Run(() =>
             {
                 var form = new Form1(new Mutex());
+                var thread = Thread.CurrentThread;
+                var status = (ToolStripStatusLabel)Field("toolStripStatusLabel1").GetValue(form);
+                status.TextChanged += (sender, e) =>
+                {
+                    if (Thread.CurrentThread != thread)
+                    {
+                        offThreadStatus.Enqueue(status.Text);
+                    }
+                };
+                beforeShow?.Invoke(form);
                 form.Show();
                 return form;
-            }));
+            }), offThreadStatus);
             await window.IdleAsync();
             await Ui.Until(() => window.Status == "Done loading images.");
             return window;
