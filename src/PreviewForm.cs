@@ -41,15 +41,17 @@ namespace QuickImage
 
         protected override void Dispose(bool disposing)
         {
-            // The VLC objects are disposed only when components exist. The media is disposed
-            // before the LibVLC instance that created it.
-            if (disposing && (components != null))
+            // The player is released, which stops it, before base disposal destroys the window it
+            // draws into. The media is disposed before the LibVLC instance that created it.
+            if (disposing)
             {
+                videoView1.MediaPlayer?.Dispose();
+                videoView1.MediaPlayer = null;
                 _media?.Dispose();
                 _media = null;
                 _libVLC?.Dispose();
 
-                components.Dispose();
+                components?.Dispose();
             }
 
             // An InvalidOperationException from base disposal is ignored.
@@ -71,7 +73,7 @@ namespace QuickImage
         {
             _media?.Dispose();
             _media = new Media(_libVLC, _fileName);
-            videoView1.BeginInvoke(new Action(() => { videoView1.MediaPlayer.Play(_media); }));
+            videoView1.BeginInvoke(new Action(() => { videoView1.MediaPlayer?.Play(_media); }));
         }
 
         private async void ImagePreviewForm_Load(object sender, EventArgs e)

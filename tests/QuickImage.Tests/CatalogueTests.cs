@@ -361,7 +361,11 @@ namespace QuickImage.Tests
             // The one-second clip ends and is played again, and the preview still answers.
             await Ui.Until(() => Ui.Field<object>(preview, "_media") != media && player.MediaPlayer.IsPlaying);
             Assert.True(preview.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(10000));
+            // Closing stops the player before the window it draws into goes away.
+            bool? playingWhenDestroyed = null;
+            player.HandleDestroyed += (sender, e) => playingWhenDestroyed = player.MediaPlayer?.IsPlaying == true;
             await Close(window, preview);
+            Assert.False(playingWhenDestroyed);
         }
 
         [Fact]
