@@ -123,7 +123,8 @@ namespace QuickImage
 
         private void PreviewForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // The player may be null if loading closed the form before creating it.
+            // The player may be null if loading closed the form before creating it, or if the form
+            // was disposed in a Closing handler, which releases it.
             videoView1.MediaPlayer?.Stop();
         }
 
