@@ -98,10 +98,14 @@ namespace QuickImage
                 try
                 {
                     // Takes every tag queued so far in one batch; with none queued, no tags are
-                    // added and the handler stays attached.
+                    // added and the handler is detached, as no report will come.
                     if (this.mainForm._tagInput.TryReceiveAll(out var tags))
                     {
                         await this.mainForm.AddTags(this.items, tags, this.mainForm._magicMime, this.mainForm._listViewItemProgress, this.mainForm._cancellationToken);
+                    }
+                    else
+                    {
+                        this.mainForm._listViewItemProgress.ProgressChanged -= this.ProgressChanged;
                     }
                 }
                 catch

@@ -23,7 +23,7 @@ namespace QuickImage
             // Every dropped file enters here and goes to exactly one branch: convert, copy or
             // import as is. Links are offered in the order they are made, so the convert link is
             // tried first. An item is copied only if its type is not chosen for conversion, and
-            // imported in place only when both convert and copy are turned off.
+            // imported in place when neither converting nor copying takes it.
             var inputBlock = new BufferBlock<(string Name, Stream Stream, Definition Definition)>(new ExecutionDataflowBlockOptions { CancellationToken = _cancellationToken });
             var transformBlock = new TransformBlock<(string Name, Stream Stream, Definition Definition), string>(async tuple =>
             {
@@ -35,6 +35,7 @@ namespace QuickImage
                     // Path.GetTempFileName creates a uniquely named empty file. Changing the
                     // extension gives a sibling path whose suffix matches the output format.
                     var name = Path.GetTempFileName();
+                    var temporaryFile = name;
 
                     using var memoryStream = new MemoryStream();
                     // The target format comes from configuration, not from the dropped file. Any
@@ -73,6 +74,7 @@ namespace QuickImage
                     // and write nothing.
                     memoryStream.Position = 0;
                     await Miscellaneous.CopyFileAsync(memoryStream, destinationFile, _cancellationToken);
+                    File.Delete(temporaryFile);
 
                     return destinationFile;
                 }
@@ -92,6 +94,7 @@ namespace QuickImage
                     stream.Position = 0;
                     var path = Path.GetTempPath();
                     var name = Path.GetTempFileName();
+                    var temporaryFile = name;
                     // The temporary copy takes the first extension the MIME definition lists, so
                     // the file keeps a suffix that matches its detected type.
                     var extension = definition.File.Extensions.FirstOrDefault();
@@ -100,6 +103,7 @@ namespace QuickImage
                     var destinationFile = Path.Combine(path, name);
 
                     await Miscellaneous.CopyFileAsync(stream, destinationFile, _cancellationToken);
+                    File.Delete(temporaryFile);
 
                     return destinationFile;
                 }
@@ -117,9 +121,9 @@ namespace QuickImage
             using var convertOutputLink = transformBlock.LinkTo(outputBlock, file => !string.IsNullOrEmpty(file));
             using var convertNullLink = transformBlock.LinkTo(DataflowBlock.NullTarget<string>());
             using var copyLink = inputBlock.LinkTo(copyTransformBlock, tuple => Configuration.InboundDragDrop.CopyOnDragDrop);
-            using var copyOutputLink = copyTransformBlock.LinkTo(outputBlock);
+            using var copyOutputLink = copyTransformBlock.LinkTo(outputBlock, file => !string.IsNullOrEmpty(file));
             using var copyNullLink = copyTransformBlock.LinkTo(DataflowBlock.NullTarget<string>());
-            using var importLink = inputBlock.LinkTo(importTransformBlock, tuple => !Configuration.InboundDragDrop.ConvertOnDragDrop && !Configuration.InboundDragDrop.CopyOnDragDrop);
+            using var importLink = inputBlock.LinkTo(importTransformBlock);
             using var importOutputLink = importTransformBlock.LinkTo(outputBlock);
             using var importNullLink = importTransformBlock.LinkTo(DataflowBlock.NullTarget<string>());
 
@@ -183,14 +187,15 @@ namespace QuickImage
             var importTransformBlock = new TransformBlock<string, Database.QuickImage>(async path => await _quickImageDatabase.ImportImageAsync(path, cancellationToken));
 
             // Paths already in the catalogue are looked up in the database. Any other item falls
-            // through to the import block, whose link propagates completion, so completing
-            // fileInputBlock also ends the UI block.
-            using var databaseLink = fileInputBlock.LinkTo(databaseTransformBlock, file => ImageExists(file, cancellationToken));
-            using var databaseOutputLink = databaseTransformBlock.LinkTo(updateImageListViewActionBlock, new DataflowLinkOptions { PropagateCompletion = true });
+            // through to the import block. Completing fileInputBlock ends both, and the UI block
+            // is ended once both have ended, so no lookup or import is turned away.
+            using var databaseLink = fileInputBlock.LinkTo(databaseTransformBlock, new DataflowLinkOptions { PropagateCompletion = true }, file => ImageExists(file, cancellationToken));
+            using var databaseOutputLink = databaseTransformBlock.LinkTo(updateImageListViewActionBlock);
             using var databaseNullLink = databaseTransformBlock.LinkTo(DataflowBlock.NullTarget<Database.QuickImage>(), image => image is null);
             using var importLink = fileInputBlock.LinkTo(importTransformBlock, new DataflowLinkOptions { PropagateCompletion = true });
-            using var importOutputLink = importTransformBlock.LinkTo(updateImageListViewActionBlock, new DataflowLinkOptions { PropagateCompletion = true });
+            using var importOutputLink = importTransformBlock.LinkTo(updateImageListViewActionBlock);
             using var importNullLink = importTransformBlock.LinkTo(DataflowBlock.NullTarget<Database.QuickImage>(), image => image is null);
+            _ = Task.WhenAll(databaseTransformBlock.Completion, importTransformBlock.Completion).ContinueWith(_ => updateImageListViewActionBlock.Complete());
 
             toolStripStatusLabel1.Text = "Loading images...";
             // A cancellation while waiting for the lock returns quietly. Status text has already
@@ -314,8 +319,9 @@ namespace QuickImage
             {
                 await MoveImages(enumerable, destinationDirectory, _quickImageListViewProgress, cancellationToken);
             }
-            catch
+            catch (Exception exception)
             {
+                Log.Error(exception, "Error while moving images.");
                 _quickImageListViewProgress.ProgressChanged -= OverwriteRename;
                 _imageListViewLock.Release();
             }
@@ -360,15 +366,15 @@ namespace QuickImage
                             File.Delete(item.Name);
 
                             // An item is taken off the list only when its database record was
-                            // removed. An exception for one file is swallowed so the others still
+                            // removed. An exception for one file is logged so the others still
                             // get processed.
                             if (!await _quickImageDatabase.RemoveImageAsync(item.Name, cancellationToken)) continue;
 
                             await databaseRemoveBlock.SendAsync(item, cancellationToken);
                         }
-                        catch
+                        catch (Exception exception)
                         {
-                            // ignored
+                            Log.Error(exception, "Could not delete image {File}.", item.Name);
                         }
                     }
 

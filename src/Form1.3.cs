@@ -266,7 +266,7 @@ namespace QuickImage
                     {
                         case @"jpg":
                         {
-                            Stream convertStream = await _imageTool.ConvertTo(item.Name, MagickFormat.Jpg, _cancellationToken);
+                            Stream convertStream = await _imageTool.ConvertTo(item.Name, MagickFormat.Jpg, cancellationToken);
                             using (convertStream)
                             {
                                 await convertStream.CopyToAsync(fileStream);
@@ -274,7 +274,7 @@ namespace QuickImage
                             break;
                         } case @"png":
                         {
-                            Stream convertStream = await _imageTool.ConvertTo(item.Name, MagickFormat.Png, _cancellationToken);
+                            Stream convertStream = await _imageTool.ConvertTo(item.Name, MagickFormat.Png, cancellationToken);
                             using (convertStream)
                             {
                                 await convertStream.CopyToAsync(fileStream);
@@ -282,7 +282,7 @@ namespace QuickImage
                             break;
                         } case @"bmp":
                         {
-                            Stream convertStream = await _imageTool.ConvertTo(item.Name, MagickFormat.Bmp, _cancellationToken);
+                            Stream convertStream = await _imageTool.ConvertTo(item.Name, MagickFormat.Bmp, cancellationToken);
                             using (convertStream)
                             {
                                 await convertStream.CopyToAsync(fileStream);
@@ -290,7 +290,7 @@ namespace QuickImage
                             break;
                         } case @"gif":
                         {
-                            Stream convertStream = await _imageTool.ConvertTo(item.Name, MagickFormat.Gif, _cancellationToken);
+                            Stream convertStream = await _imageTool.ConvertTo(item.Name, MagickFormat.Gif, cancellationToken);
                             using (convertStream)
                             {
                                 await convertStream.CopyToAsync(fileStream);

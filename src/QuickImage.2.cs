@@ -272,6 +272,7 @@ namespace QuickImage
             if (_searchCancellationTokenSource != null)
             {
                 _searchCancellationTokenSource.Cancel();
+                _linkedSearchCancellationTokenSource.Dispose();
             }
             _searchCancellationTokenSource = new CancellationTokenSource();
             _searchCancellationToken = _searchCancellationTokenSource.Token;
@@ -354,6 +355,7 @@ namespace QuickImage
             if (_searchCancellationTokenSource != null)
             {
                 _searchCancellationTokenSource.Cancel();
+                _linkedSearchCancellationTokenSource.Dispose();
             }
             _searchCancellationTokenSource = new CancellationTokenSource();
             _searchCancellationToken = _searchCancellationTokenSource.Token;
@@ -373,6 +375,7 @@ namespace QuickImage
             if (_searchCancellationTokenSource != null)
             {
                 _searchCancellationTokenSource.Cancel();
+                _linkedSearchCancellationTokenSource.Dispose();
             }
             _searchCancellationTokenSource = new CancellationTokenSource();
             _searchCancellationToken = _searchCancellationTokenSource.Token;
@@ -589,6 +592,7 @@ namespace QuickImage
             if (_searchCancellationTokenSource != null)
             {
                 _searchCancellationTokenSource.Cancel();
+                _linkedSearchCancellationTokenSource.Dispose();
             }
             _searchCancellationTokenSource = new CancellationTokenSource();
             _searchCancellationToken = _searchCancellationTokenSource.Token;

@@ -44,6 +44,7 @@ namespace QuickImage
                     // GetTempFileName returns a full path, so the later Path.Combine with the temp
                     // folder yields this path unchanged.
                     string name = Path.GetTempFileName();
+                    string temporaryFile = name;
 
                     using (MemoryStream msOutStream = new MemoryStream())
                     {
@@ -96,6 +97,7 @@ namespace QuickImage
                             msOutStream,
                             destinationFile,
                             _cancellationToken);
+                        File.Delete(temporaryFile);
 
                         return destinationFile;
                     }
@@ -118,6 +120,7 @@ namespace QuickImage
                     stream.Position = 0;
                     string path = Path.GetTempPath();
                     string name = Path.GetTempFileName();
+                    string temporaryFile = name;
 
                     // If the definition lists no extension, ChangeExtension with null strips the
                     // extension entirely.
@@ -130,6 +133,7 @@ namespace QuickImage
                         stream,
                         destinationFile,
                         _cancellationToken);
+                    File.Delete(temporaryFile);
 
                     return destinationFile;
                 }
@@ -161,7 +165,7 @@ namespace QuickImage
             using (transformBlock.LinkTo(outputBlock, file => !string.IsNullOrEmpty(file)))
             using (transformBlock.LinkTo(DataflowBlock.NullTarget<string>()))
             using (inputBlock.LinkTo(copyTransformBlock, tuple => Configuration.InboundDragDrop.CopyOnDragDrop))
-            using (copyTransformBlock.LinkTo(outputBlock))
+            using (copyTransformBlock.LinkTo(outputBlock, file => !string.IsNullOrEmpty(file)))
             using (copyTransformBlock.LinkTo(DataflowBlock.NullTarget<string>()))
             using (inputBlock.LinkTo(importTransformBlock))
             using (importTransformBlock.LinkTo(outputBlock))
@@ -248,12 +252,13 @@ namespace QuickImage
                 });
             }
 
-            try
-            {
-                // The preview runs on its own thread. ShowDialog blocks that thread with its own
-                // message loop, so the list stays responsive.
-                Thread displayThread =
-                    new Thread(() =>
+            // The preview runs on its own thread. ShowDialog blocks that thread with its own
+            // message loop, so the list stays responsive. A failure there is caught on that
+            // thread, where it is thrown.
+            Thread displayThread =
+                new Thread(() =>
+                {
+                    try
                     {
                         _previewForm = new PreviewForm(
                             item.Name,
@@ -264,13 +269,13 @@ namespace QuickImage
                         _previewForm.Closing += PreviewFormClosing;
 
                         _previewForm.ShowDialog();
-                    });
-                displayThread.Start();
-            }
-            catch (Exception ex)
-            {
-                Log.Error(ex, "File " + item.Name + " could not be displayed due to the path not being accessible.");
-            }
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex, "File " + item.Name + " could not be displayed due to the path not being accessible.");
+                    }
+                });
+            displayThread.Start();
         }
 
         private void imageListView_MouseUp(object sender, MouseEventArgs e)

@@ -206,8 +206,9 @@ namespace QuickImage
             {
                 await StripTags(selectedImageItems, this._magicMime, _listViewItemProgress, _cancellationToken);
             }
-            catch
+            catch (Exception exception)
             {
+                Log.Error(exception, "Error while stripping tags.");
                 this._listViewItemProgress.ProgressChanged -= OnStripTagsProgress;
             }
         }

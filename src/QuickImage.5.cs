@@ -56,16 +56,10 @@ namespace QuickImage
                                 {
                                     Name = fileInfo.DirectoryName
                                 };
+                                // The running operation holds _imageListViewLock until its last
+                                // report, so the group is added without waiting for it.
                                 _imageListViewGroupDictionary.TryAdd(fileInfo.DirectoryName, listViewGroup);
-                                _imageListViewLock.Wait(cancellationToken);
-                                try
-                                {
-                                    imageListView.Groups.Add(listViewGroup);
-                                }
-                                finally
-                                {
-                                    _imageListViewLock.Release();
-                                }
+                                imageListView.Groups.Add(listViewGroup);
                             }
                             // Thumbnails are keyed by file path, so the old key is dropped and the
                             // image is re-added under the new path. The new item uses that same
@@ -220,10 +214,14 @@ namespace QuickImage
                     }
                     await bufferBlock.SendAsync(entry, cancellationToken);
                 }
+                catch (Exception exception)
+                {
+                    Log.Error(exception, "Unable to search {Entry}.", entry);
+                }
                 finally
                 {
                     // Completing the block in finally ends the consumer loop, whether the task
-                    // returns early, finishes the folder or throws.
+                    // returns early, finishes the folder or fails, which is logged.
                     bufferBlock.Complete();
                 }
             }, cancellationToken);

@@ -88,9 +88,9 @@ namespace QuickImage
 
                                     await completeBufferBlock.SendAsync(listViewItem, cancellationToken);
                                 }
-                                catch
+                                catch (Exception exception)
                                 {
-                                    // ignored
+                                    Log.Error(exception, "Could not delete image {File}.", listViewItem.Name);
                                 }
                             }
 
@@ -333,6 +333,15 @@ namespace QuickImage
 
                     var file = System.IO.Path.Combine(directory, filename + "." + extension);
 
+                    // A file that already has the extension stays as it is: the FileMode.Create
+                    // below would empty it before it is read, and the delete would remove it.
+                    if (string.Equals(file, listViewItem.Name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        progress.Report(new ImageListViewItemProgressSuccess<(ListViewItem listViewItem, Database.QuickImage image)>((listViewItem, image)));
+
+                        continue;
+                    }
+
                     using var fileStream = new FileStream(file, FileMode.Create, FileAccess.Write);
 
                     // Only lowercase "jpg", "png", "bmp" and "gif" take part in the conversion.
@@ -340,16 +349,16 @@ namespace QuickImage
                     switch (extension)
                     {
                         case "jpg":
-                            using (var convertStream = await this._imageTool.ConvertTo(listViewItem.Name, MagickFormat.Jpeg, this._cancellationToken)) await convertStream.CopyToAsync(fileStream);
+                            using (var convertStream = await this._imageTool.ConvertTo(listViewItem.Name, MagickFormat.Jpeg, cancellationToken)) await convertStream.CopyToAsync(fileStream);
                             break;
                         case "png":
-                            using (var convertStream = await this._imageTool.ConvertTo(listViewItem.Name, MagickFormat.Png, this._cancellationToken)) await convertStream.CopyToAsync(fileStream);
+                            using (var convertStream = await this._imageTool.ConvertTo(listViewItem.Name, MagickFormat.Png, cancellationToken)) await convertStream.CopyToAsync(fileStream);
                             break;
                         case "bmp":
-                            using (var convertStream = await this._imageTool.ConvertTo(listViewItem.Name, MagickFormat.Bmp, this._cancellationToken)) await convertStream.CopyToAsync(fileStream);
+                            using (var convertStream = await this._imageTool.ConvertTo(listViewItem.Name, MagickFormat.Bmp, cancellationToken)) await convertStream.CopyToAsync(fileStream);
                             break;
                         case "gif":
-                            using (var convertStream = await this._imageTool.ConvertTo(listViewItem.Name, MagickFormat.Gif, this._cancellationToken)) await convertStream.CopyToAsync(fileStream);
+                            using (var convertStream = await this._imageTool.ConvertTo(listViewItem.Name, MagickFormat.Gif, cancellationToken)) await convertStream.CopyToAsync(fileStream);
                             break;
                     }
 

@@ -142,7 +142,6 @@ namespace QuickImage
                     iptcProfile.RemoveValue(IptcTag.Keyword, keyword);
                 }
                 imageFrame.SetProfile(iptcProfile);
-                imageCollection.Optimize();
                 await imageCollection.WriteAsync(fileName, cancellationToken);
                 return true;
             }

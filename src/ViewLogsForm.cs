@@ -27,14 +27,13 @@ namespace QuickImage
         }
 
         /// <summary>
-        /// The handler is attached here, before Load runs. Load then replays the lines that were
-        /// already in the sink.
+        /// The handler is attached in Load, which first replays the lines that were already in the
+        /// sink.
         /// </summary>
         public ViewLogsForm(Form1 mainForm, LogMemorySink memorySink,
             CancellationToken cancellationToken) : this(mainForm)
         {
             _memorySink = memorySink;
-            _memorySink.Events.CollectionChanged += Events_CollectionChanged;
             _cancellationToken = cancellationToken;
         }
 
@@ -61,9 +60,9 @@ namespace QuickImage
                     // The sink stores each event as a rendered string, so this cast holds for its
                     // items.
                     var line = (string) event_;
-                    // Emit runs on whichever thread logged, so the append goes through
-                    // InvokeIfRequired instead of touching the TextBox directly.
-                    textBox1.InvokeIfRequired(textbox => { textbox.AppendText(line); });
+                    // Emit runs on whichever thread logged, inside the sink's lock, so the append
+                    // is posted to the form's thread instead of waiting for it there.
+                    textBox1.BeginInvoke(new Action(() => textBox1.AppendText(line)));
                 }
             }
         }
@@ -73,10 +72,16 @@ namespace QuickImage
             JotFormTracker.Tracker.Track(this);
 
             // This shows the lines logged before the form opened. Newer lines arrive through
-            // Events_CollectionChanged.
-            foreach (var event_ in _memorySink.Events)
+            // Events_CollectionChanged, attached under the sink's lock so that no line is missed
+            // or shown twice.
+            lock (_memorySink.Events)
             {
-                textBox1.AppendText(event_);
+                foreach (var event_ in _memorySink.Events)
+                {
+                    textBox1.AppendText(event_);
+                }
+
+                _memorySink.Events.CollectionChanged += Events_CollectionChanged;
             }
         }
 

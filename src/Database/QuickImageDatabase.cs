@@ -34,7 +34,7 @@ namespace QuickImage.Database
         private const string UpdateImageHashSql = "UPDATE \"Images\" SET Hash = @hash WHERE File = @file";
         /// <summary>
         /// Every row whose stored hash equals the given one is renamed; with the UNIQUE replace
-        /// rule, two such rows would collide on the same file name.
+        /// rule, two such rows would collide on the same file name, so SetFile rolls that back.
         /// </summary>
         private const string UpdateFileHashSql = "UPDATE \"Images\" SET File = @file WHERE Hash = @hash";
         /// <summary>
@@ -97,7 +97,8 @@ namespace QuickImage.Database
             _cancellationToken = cancellationToken;
             // The constructor blocks until table creation and the vacuum setting have finished, so
             // the table exists before any other method runs. Failures are logged and swallowed, so
-            // the object is still built when the database could not be prepared.
+            // the object is still built when the database could not be prepared. The async
+            // continuation's own task is unwrapped, so the wait covers the vacuum setting too.
             CreateDatabase(_cancellationToken)
                 .ContinueWith(async createDatabaseTask =>
                 {
@@ -121,6 +122,7 @@ namespace QuickImage.Database
                         Log.Error(e, "Unable to create database;");
                     }
                 })
+                .Unwrap()
                 .Wait(_cancellationToken);
         }
 
@@ -173,6 +175,9 @@ namespace QuickImage.Database
             {
                 using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
+                // SQLite takes the auto vacuum mode only before the first table is created.
+                using (var autoVacuumCommand = new SQLiteCommand(SetAutoVacuumSql, sqliteConnection))
+                    await autoVacuumCommand.ExecuteNonQueryAsync(cancellationToken);
                 using var transaction = sqliteConnection.BeginTransaction();
                 using var sqliteCommand = new SQLiteCommand(CreateImageTableSql, sqliteConnection, transaction);
                 try
@@ -920,8 +925,9 @@ namespace QuickImage.Database
         }
 
         /// <summary>
-        /// Finds rows by hash and gives them this file name, so a moved file whose fingerprint is
-        /// known can be relinked. Failures are logged and not reported to the caller.
+        /// Finds the row by hash and gives it this file name, so a moved file whose fingerprint is
+        /// known can be relinked. When several rows have the hash, none is renamed, as the rename
+        /// would replace all but one of them. Failures are logged and not reported to the caller.
         /// </summary>
         public async Task SetFile(string file, Digest hash, CancellationToken cancellationToken)
         {
@@ -950,7 +956,10 @@ namespace QuickImage.Database
                 sqliteCommand.Prepare();
                 try
                 {
-                    await sqliteCommand.ExecuteNonQueryAsync(cancellationToken);
+                    if (await sqliteCommand.ExecuteNonQueryAsync(cancellationToken) > 1)
+                    {
+                        throw new InvalidOperationException("More than one image has the hash.");
+                    }
                     transaction.Commit();
                 }
                 catch (Exception e)

@@ -30,15 +30,22 @@ namespace QuickImage.Utilities
 
             using var renderSpace = new StringWriter();
             _textFormatter.Format(logEvent, renderSpace);
-            // CollectionChanged fires synchronously on the logging thread.
-            Events.Add(renderSpace.ToString());
+            // CollectionChanged fires synchronously on the logging thread, inside the lock that
+            // keeps two logging threads from changing the collection at once.
+            lock (Events)
+            {
+                Events.Add(renderSpace.ToString());
+            }
         }
 
         public ObservableCollection<string> Events { get; } = new ObservableCollection<string>();
 
         public void Clear()
         {
-            Events.Clear();
+            lock (Events)
+            {
+                Events.Clear();
+            }
         }
     }
 }

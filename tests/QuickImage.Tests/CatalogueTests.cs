@@ -53,6 +53,22 @@ namespace QuickImage.Tests
         }
 
         [Fact]
+        public async Task ImportOfCataloguedFilesNotInTheListAddsThemFromTheCatalogue()
+        {
+            using var folder = new TestFolder();
+            var files = new[] { folder.Image("one.png", Color.Red), folder.Image("two.png", Color.Blue) };
+            using var window = await MainWindow.StartAsync();
+            foreach (var file in files)
+            {
+                Assert.NotNull(await Database.ImportImageAsync(file, None));
+            }
+
+            await Import(window, files);
+
+            Assert.All(files, file => Assert.NotNull(window.Item(file)));
+        }
+
+        [Fact]
         public async Task ImportDirectoryTakesTheSupportedFilesOfTheTree()
         {
             using var folder = new TestFolder();

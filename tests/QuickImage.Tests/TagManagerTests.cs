@@ -52,6 +52,29 @@ namespace QuickImage.Tests
         }
 
         [Fact]
+        public async Task RemovingAKeywordFromAnAnimationKeepsEveryFrameWhole()
+        {
+            using var folder = new TestFolder();
+            var file = Path.Combine(folder.Path, "animation.gif");
+            using (var frames = new MagickImageCollection())
+            {
+                frames.Add(new MagickImage(MagickColors.Red, 20, 20));
+                var second = new MagickImage(MagickColors.Red, 20, 20);
+                second.Composite(new MagickImage(MagickColors.Blue, 3, 3), 2, 2, CompositeOperator.Over);
+                frames.Add(second);
+                frames.Write(file);
+            }
+            Assert.True(await _tagManager.AddIptcKeywords(file, new[] { "a", "b" }, CancellationToken.None));
+
+            Assert.True(await _tagManager.RemoveIptcKeywords(file, new[] { "a" }, CancellationToken.None));
+
+            Assert.Equal(new[] { "b" }, await ReadAsync(file));
+            using var read = new MagickImageCollection(file);
+            Assert.Equal(2, read.Count);
+            Assert.All(read, frame => Assert.Equal(new[] { 20u, 20u }, new[] { frame.Width, frame.Height }));
+        }
+
+        [Fact]
         public async Task AFileThatIsNoImageFailsEveryChangeAndTheRead()
         {
             using var folder = new TestFolder();

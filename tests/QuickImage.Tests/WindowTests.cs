@@ -104,6 +104,63 @@ namespace QuickImage.Tests
         }
 
         [Fact]
+        public async Task ViewLogsOpenedWhileAnotherThreadLogsShowsEachLineOnce()
+        {
+            using var keep = new KeptFiles("ViewLogsForm*.json");
+            using var window = await MainWindow.StartAsync();
+            for (var i = 0; i < 2000; i++)
+            {
+                Serilog.Log.Debug("before the window {Number}", i);
+            }
+            using var opened = new CancellationTokenSource();
+            var logging = Task.Run(() =>
+            {
+                var count = 0;
+                for (; !opened.IsCancellationRequested; count++)
+                {
+                    Serilog.Log.Debug("while the window opens {Number}", count);
+                    Thread.Sleep(1);
+                }
+                return count;
+            });
+
+            try
+            {
+                await window.Call("viewLogsToolStripMenuItem_Click", null, EventArgs.Empty);
+            }
+            finally
+            {
+                opened.Cancel();
+            }
+            var expected = 2000 + await logging;
+
+            // Mono may run lines posted from another thread in another order than they came.
+            var text = Ui.Field<TextBox>(window.Get<ViewLogsForm>("_viewLogsForm"), "textBox1");
+            string[] lines = null;
+            await Ui.Until(() => (lines = text.Text.Split('\n').Where(line => line.Contains(" the window ")).ToArray()).Length >= expected);
+            Assert.Equal(expected, lines.Length);
+            Assert.Equal(expected, lines.Distinct().Count());
+            await Ui.Run(() => window.Get<ViewLogsForm>("_viewLogsForm").Close());
+        }
+
+        [Fact]
+        public async Task LinesLoggedFromSeveralThreadsAtOnceAreAllKept()
+        {
+            var sink = new LogMemorySink();
+            var logger = new Serilog.LoggerConfiguration().WriteTo.Sink(sink).CreateLogger();
+
+            await Task.WhenAll(Enumerable.Range(0, 4).Select(thread => Task.Run(() =>
+            {
+                for (var i = 0; i < 5000; i++)
+                {
+                    logger.Information("{Thread} {Number}", thread, i);
+                }
+            })));
+
+            Assert.Equal(20000, sink.Events.Count);
+        }
+
+        [Fact]
         public async Task AboutShowsNameAndVersionInOneWindow()
         {
             using var window = await MainWindow.StartAsync();
