@@ -201,6 +201,8 @@ namespace QuickImage.Tests
             using var folder = new TestFolder();
             var file = await CatalogueAsync(folder.Image("source.png", Color.Coral));
             var copy = Path.Combine(folder.Path, "copy.jpg");
+            // An older, larger file of that name is written over whole.
+            File.WriteAllBytes(copy, new byte[200000]);
             using var window = await MainWindow.StartAsync();
             await window.Select(file);
             var editor = await OpenEditorAsync(window);
@@ -211,6 +213,8 @@ namespace QuickImage.Tests
             await Ui.Run(() => editor.Form.Close());
 
             Assert.Equal(MagickFormat.Jpeg, new MagickImageInfo(copy).Format);
+            var bytes = File.ReadAllBytes(copy);
+            Assert.Equal(new byte[] { 0xFF, 0xD9 }, bytes.Skip(bytes.Length - 2));
             Assert.NotNull(await Database.GetImageAsync(copy, None));
             Assert.Equal(MagickFormat.Png, new MagickImageInfo(file).Format);
         }
