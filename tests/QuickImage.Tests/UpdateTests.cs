@@ -85,7 +85,14 @@ namespace QuickImage.Tests
             return offer;
         }
 
-        private static string[] Lines(MainWindow window, string text) => window.Get<LogMemorySink>("_memorySink").Events.Where(line => line.Contains(text)).ToArray();
+        private static string[] Lines(MainWindow window, string text)
+        {
+            var events = window.Get<LogMemorySink>("_memorySink").Events;
+            lock (events)
+            {
+                return events.Where(line => line.Contains(text)).ToArray();
+            }
+        }
 
 
         private static int ClosedPort()
