@@ -282,7 +282,7 @@ namespace QuickImage
             this.radioButton1.TabIndex = 1;
             this.radioButton1.Text = "All";
             this.radioButton1.UseVisualStyleBackColor = true;
-            this.radioButton1.CheckedChanged += new System.EventHandler(this.radiobutton1_CheckedChanged);
+            this.radioButton1.CheckedChanged += new System.EventHandler(this.radioButton1_CheckedChanged);
             // 
             // radioButton2
             // 

@@ -14,30 +14,29 @@ namespace QuickImage
 {
     public partial class Form1 : Form
     {
-        private EventHandler<ImageListViewItemProgress<(ListViewItem, global::QuickImage.Database.QuickImage)>> ConvertingImagesProgressHandler(CancellationToken cancellationToken)
+        private EventHandler<ImageListViewItemProgress<(ListViewItem, Database.QuickImage)>> ConvertingImagesProgressHandler(CancellationToken cancellationToken)
         {
             return CreateImageListViewProgressHandler("Converting images...", false, cancellationToken);
         }
 
-        private EventHandler<ImageListViewItemProgress<(ListViewItem, global::QuickImage.Database.QuickImage)>> RenamingImageProgressHandler(CancellationToken cancellationToken)
+        private EventHandler<ImageListViewItemProgress<(ListViewItem, Database.QuickImage)>> RenamingImageProgressHandler(CancellationToken cancellationToken)
         {
             return CreateImageListViewProgressHandler("Renaming image...", true, cancellationToken);
         }
 
-        private EventHandler<ImageListViewItemProgress<(ListViewItem, global::QuickImage.Database.QuickImage)>> MovingImagesProgressHandler(CancellationToken cancellationToken)
+        private EventHandler<ImageListViewItemProgress<(ListViewItem, Database.QuickImage)>> MovingImagesProgressHandler(CancellationToken cancellationToken)
         {
             return CreateImageListViewProgressHandler("Moving images...", true, cancellationToken);
         }
 
-        private EventHandler<ImageListViewItemProgress<(ListViewItem, global::QuickImage.Database.QuickImage)>> CreateImageListViewProgressHandler(string statusText, bool ensureVisible, CancellationToken cancellationToken)
+        private EventHandler<ImageListViewItemProgress<(ListViewItem, Database.QuickImage)>> CreateImageListViewProgressHandler(string statusText, bool ensureVisible, CancellationToken cancellationToken)
         {
-            void OnProgressChanged(object sender, ImageListViewItemProgress<(ListViewItem, global::QuickImage.Database.QuickImage)> e)
+            void OnProgressChanged(object sender, ImageListViewItemProgress<(ListViewItem, Database.QuickImage)> e)
             {
                 switch (e)
                 {
-                    case ImageListViewItemProgressSuccess<(ListViewItem, global::QuickImage.Database.QuickImage)> progress:
-                        var item = progress.Item;
-                        (var listItem, var newImageListViewItem) = item;
+                    case ImageListViewItemProgressSuccess<(ListViewItem, Database.QuickImage)> progress:
+                        var (listItem, image) = progress.Item;
                         // EndUpdate sits in finally so the list view repaints even if rebuilding
                         // the item throws.
                         imageListView.BeginUpdate();
@@ -46,7 +45,7 @@ namespace QuickImage
                             // The old item is removed and a fresh one added, because the path,
                             // name and folder group may all have changed.
                             imageListView.Items.Remove(listItem);
-                            var fileInfo = new FileInfo(newImageListViewItem.File);
+                            var fileInfo = new FileInfo(image.File);
                             ListViewGroup? listViewGroup;
                             // Groups are keyed by directory name, so each folder gets exactly one
                             // group the first time an item lands in it.
@@ -65,11 +64,11 @@ namespace QuickImage
                             // image is re-added under the new path. The new item uses that same
                             // path as its ImageKey.
                             largeImageList.Images.RemoveByKey(listItem.Name);
-                            largeImageList.Images.Add(newImageListViewItem.File, newImageListViewItem.Thumbnail);
+                            largeImageList.Images.Add(image.File, image.Thumbnail);
                             var listViewItem = imageListView.Items.Add(new ListViewItem(fileInfo.DirectoryName)
                             {
-                                Name = newImageListViewItem.File,
-                                ImageKey = newImageListViewItem.File,
+                                Name = image.File,
+                                ImageKey = image.File,
                                 Text = fileInfo.Name,
                                 Group = listViewGroup
                             });
@@ -85,7 +84,7 @@ namespace QuickImage
                             imageListView.EndUpdate();
                         }
                         break;
-                    case ImageListViewItemProgressFailure<(ListViewItem, global::QuickImage.Database.QuickImage)> _:
+                    case ImageListViewItemProgressFailure<(ListViewItem, Database.QuickImage)> _:
                         break;
                 }
                 // This runs for both success and failure, so the bar still reaches Maximum and
@@ -109,14 +108,14 @@ namespace QuickImage
         {
             // A file drop takes precedence; virtual file contents are only read when no file paths
             // were dropped.
-            var dropedFiles = data.GetData(DataFormats.FileDrop) as string[];
-            if (dropedFiles != null)
+            var droppedFiles = data.GetData(DataFormats.FileDrop) as string[];
+            if (droppedFiles != null)
             {
-                foreach (var entry in dropedFiles)
+                foreach (var entry in droppedFiles)
                 {
-                    var attr = File.GetAttributes(entry);
+                    var attributes = File.GetAttributes(entry);
                     // Dropped folders are skipped here; only plain files are read.
-                    if (attr.HasFlag(System.IO.FileAttributes.Directory))
+                    if (attributes.HasFlag(System.IO.FileAttributes.Directory))
                     {
                         continue;
                     }
@@ -160,7 +159,7 @@ namespace QuickImage
             }
         }
 
-        public static async IAsyncEnumerable<string> LoadSlideShowItems(string entry, Configuration.Configuration configuration, MagicMime magicMime, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        public static async IAsyncEnumerable<string> GetDirectoryFilesAsync(string entry, Configuration.Configuration configuration, MagicMime magicMime, [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
             // The background task pushes supported paths into the block while this method yields
             // them as they arrive.
@@ -169,8 +168,8 @@ namespace QuickImage
             {
                 try
                 {
-                    var attr = File.GetAttributes(entry);
-                    if (attr.HasFlag(System.IO.FileAttributes.Directory))
+                    var attributes = File.GetAttributes(entry);
+                    if (attributes.HasFlag(System.IO.FileAttributes.Directory))
                     {
                         // Only files directly in the folder are listed; subfolders are not
                         // searched.

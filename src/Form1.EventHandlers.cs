@@ -74,13 +74,13 @@ namespace QuickImage
                         {
                             largeImageList.Images.Add(image.File, image.Thumbnail);
                         }
-                        var fi = new FileInfo(image.File);
+                        var fileInfo = new FileInfo(image.File);
                         // Groups are keyed by directory path, so all images from one folder share
                         // a single ListViewGroup.
-                        if (!_imageListViewGroupDictionary.TryGetValue(fi.DirectoryName, out var group))
+                        if (!_imageListViewGroupDictionary.TryGetValue(fileInfo.DirectoryName, out var group))
                         {
-                            group = new ListViewGroup(fi.DirectoryName, HorizontalAlignment.Left) {Name = fi.DirectoryName};
-                            _imageListViewGroupDictionary.TryAdd(fi.DirectoryName, group);
+                            group = new ListViewGroup(fileInfo.DirectoryName, HorizontalAlignment.Left) {Name = fileInfo.DirectoryName};
+                            _imageListViewGroupDictionary.TryAdd(fileInfo.DirectoryName, group);
                             imageListView.InvokeIfRequired(async view =>
                             {
                                 await _imageListViewLock.WaitAsync(_cancellationToken);
@@ -95,7 +95,7 @@ namespace QuickImage
                             });
                         }
                         tags.UnionWith(image.Tags);
-                        imageListViewItems.Add(new ListViewItem(image.File) {Name = image.File, ImageKey = image.File, Text = fi.Name, Group = group});
+                        imageListViewItems.Add(new ListViewItem(image.File) {Name = image.File, ImageKey = image.File, Text = fileInfo.Name, Group = group});
                     }
                     // Tags are collected across all images first, so the UI gets them in one call
                     // rather than once per image.
@@ -150,8 +150,8 @@ namespace QuickImage
                 return;
             }
             var listViewItem = hitTest.Item;
-            var tageListViewItemText = listViewItem.Text;
-            string[] tags = {tageListViewItemText};
+            var tagListViewItemText = listViewItem.Text;
+            string[] tags = {tagListViewItemText};
             var imageListViewItems = imageListView.SelectedItems.OfType<ListViewItem>().ToArray();
             toolStripProgressBar1.Style = ProgressBarStyle.Continuous;
             toolStripProgressBar1.Minimum = 0;
@@ -293,9 +293,9 @@ namespace QuickImage
         {
             if (e.Control && e.KeyCode == Keys.A)
             {
-                foreach (var removeToolStripItem in imageListView.Items.OfType<ListViewItem>())
+                foreach (var item in imageListView.Items.OfType<ListViewItem>())
                 {
-                    removeToolStripItem.Selected = true;
+                    item.Selected = true;
                 }
             }
         }
@@ -327,9 +327,9 @@ namespace QuickImage
 
         private void selectAllToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            foreach (var removeToolStripItem in imageListView.Items.OfType<ListViewItem>())
+            foreach (var item in imageListView.Items.OfType<ListViewItem>())
             {
-                removeToolStripItem.Selected = true;
+                item.Selected = true;
             }
         }
 
@@ -364,7 +364,7 @@ namespace QuickImage
             _searchScheduledContinuation.Schedule(TimeSpan.FromMilliseconds(250), searchText, async text => { await BeginSearch(text); }, _formTaskScheduler, _combinedSearchSelectionCancellationToken);
         }
 
-        private void radiobutton1_CheckedChanged(object sender, EventArgs e)
+        private void radioButton1_CheckedChanged(object sender, EventArgs e)
         {
             _quickImageSearchType = QuickImageSearchType.All;
             var searchText = textBox1.Text;
@@ -548,14 +548,14 @@ namespace QuickImage
             }
             // The handler is attached only for this run and detached in the finally block together
             // with releasing the lock.
-            _listViewItemProgress.ProgressChanged += OnListViewItemFinished;
+            _listViewItemProgress.ProgressChanged += OnSynchronizeTagsProgress;
             try
             {
                 await BalanceImageTags(items, _magicMime, _listViewItemProgress, _cancellationToken);
             }
             finally
             {
-                _listViewItemProgress.ProgressChanged -= OnListViewItemFinished;
+                _listViewItemProgress.ProgressChanged -= OnSynchronizeTagsProgress;
                 _imageListViewLock.Release();
             }
         }

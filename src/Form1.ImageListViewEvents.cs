@@ -27,11 +27,11 @@ namespace QuickImage
         {
             // The buffer hands each drop to only one target: the first linked block whose filter
             // accepts it.
-            BufferBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition def)> inputBlock =
-            new BufferBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition def)>(new ExecutionDataflowBlockOptions { CancellationToken = _cancellationToken });
+            BufferBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition definition)> inputBlock =
+            new BufferBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition definition)>(new ExecutionDataflowBlockOptions { CancellationToken = _cancellationToken });
 
-            TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition def), string> transformBlock =
-                new TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition def), string>(async tuple =>
+            TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition definition), string> transformBlock =
+                new TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition definition), string>(async tuple =>
             {
                 try
                 {
@@ -46,7 +46,7 @@ namespace QuickImage
                     string name = Path.GetTempFileName();
                     string temporaryFile = name;
 
-                    using (MemoryStream msOutStream = new MemoryStream())
+                    using (MemoryStream memoryStream = new MemoryStream())
                     {
                         // The target format comes from configuration. An unknown value throws, is
                         // logged below, and the drop yields null.
@@ -56,7 +56,7 @@ namespace QuickImage
                                 using (Stream convertStream =
                                     await _imageTool.ConvertTo(stream, MagickFormat.Jpeg, _cancellationToken))
                                 {
-                                    await convertStream.CopyToAsync(msOutStream);
+                                    await convertStream.CopyToAsync(memoryStream);
                                 }
                                 name = Path.ChangeExtension(name, "jpg");
                                 break;
@@ -64,7 +64,7 @@ namespace QuickImage
                             case "image/png":
                                 using (Stream convertStream = await _imageTool.ConvertTo(stream, MagickFormat.Png, _cancellationToken))
                                 {
-                                    await convertStream.CopyToAsync(msOutStream);
+                                    await convertStream.CopyToAsync(memoryStream);
                                 }
                                 name = Path.ChangeExtension(name, "png");
                                 break;
@@ -72,7 +72,7 @@ namespace QuickImage
                             case "image/bmp":
                                 using (Stream convertStream = await _imageTool.ConvertTo(stream, MagickFormat.Bmp, _cancellationToken))
                                 {
-                                    await convertStream.CopyToAsync(msOutStream);
+                                    await convertStream.CopyToAsync(memoryStream);
                                 }
                                 name = Path.ChangeExtension(name, "bmp");
                                 break;
@@ -80,7 +80,7 @@ namespace QuickImage
                             case "image/gif":
                                 using (Stream convertStream = await _imageTool.ConvertTo(stream, MagickFormat.Gif, _cancellationToken))
                                 {
-                                    await convertStream.CopyToAsync(msOutStream);
+                                    await convertStream.CopyToAsync(memoryStream);
                                 }
                                 name = Path.ChangeExtension(name, "gif");
                                 break;
@@ -92,9 +92,9 @@ namespace QuickImage
                         string destinationFile = Path.Combine(path, name);
                         // Rewind after the converted bytes were written, or the copy would write
                         // nothing.
-                        msOutStream.Position = 0;
+                        memoryStream.Position = 0;
                         await Utilities.Miscellaneous.CopyFileAsync(
-                            msOutStream,
+                            memoryStream,
                             destinationFile,
                             _cancellationToken);
                         File.Delete(temporaryFile);
@@ -111,12 +111,12 @@ namespace QuickImage
                 }
             }, new ExecutionDataflowBlockOptions { CancellationToken = _cancellationToken });
 
-            TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition def), string> copyTransformBlock =
-            new TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition def), string>(async tuple =>
+            TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition definition), string> copyTransformBlock =
+            new TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition definition), string>(async tuple =>
             {
                 try
                 {
-                    (string _, Stream stream, MimeDetective.Storage.Definition def) = tuple;
+                    (string _, Stream stream, MimeDetective.Storage.Definition definition) = tuple;
                     stream.Position = 0;
                     string path = Path.GetTempPath();
                     string name = Path.GetTempFileName();
@@ -124,9 +124,9 @@ namespace QuickImage
 
                     // If the definition lists no extension, ChangeExtension with null strips the
                     // extension entirely.
-                    string ext = def.File.Extensions.FirstOrDefault();
+                    string extension = definition.File.Extensions.FirstOrDefault();
 
-                    name = Path.ChangeExtension(name, ext);
+                    name = Path.ChangeExtension(name, extension);
 
                     string destinationFile = Path.Combine(path, name);
                     await Utilities.Miscellaneous.CopyFileAsync(
@@ -145,8 +145,8 @@ namespace QuickImage
             }, new ExecutionDataflowBlockOptions { CancellationToken = _cancellationToken });
 
             // A plain import passes the original path through untouched, with no temporary copy.
-            TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition def), string> importTransformBlock =
-                new TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition def), string>(
+            TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition definition), string> importTransformBlock =
+                new TransformBlock<(string fileName, Stream stream, MimeDetective.Storage.Definition definition), string>(
                     tuple => Task.FromResult(tuple.fileName),
                     new ExecutionDataflowBlockOptions { CancellationToken = _cancellationToken });
 
@@ -160,8 +160,8 @@ namespace QuickImage
             using (inputBlock.LinkTo(
                        transformBlock,
                        tuple => Configuration.InboundDragDrop.ConvertOnDragDrop
-                                && Configuration.SupportedFormats.IsSupportedImage(tuple.def.File.MimeType)
-                                && !Configuration.InboundDragDrop.DragDropConvertExclude.IsExcludedImage(tuple.def.File.MimeType)))
+                                && Configuration.SupportedFormats.IsSupportedImage(tuple.definition.File.MimeType)
+                                && !Configuration.InboundDragDrop.DragDropConvertExclude.IsExcludedImage(tuple.definition.File.MimeType)))
             using (transformBlock.LinkTo(outputBlock, file => !string.IsNullOrEmpty(file)))
             using (transformBlock.LinkTo(DataflowBlock.NullTarget<string>()))
             using (inputBlock.LinkTo(copyTransformBlock, tuple => Configuration.InboundDragDrop.CopyOnDragDrop))
@@ -174,11 +174,11 @@ namespace QuickImage
                 // Sends are collected and awaited before Complete so that no drop is offered to an
                 // already completed buffer.
                 List<Task> tasks = new List<Task>();
-                await foreach ((string fileName, Stream stream, MimeDetective.Storage.Definition def) in GetDragDropFiles(e.Data, _magicMime, _cancellationToken))
+                await foreach ((string fileName, Stream stream, MimeDetective.Storage.Definition definition) in GetDragDropFiles(e.Data, _magicMime, _cancellationToken))
                 {
                     // Files with unsupported MIME types never enter the pipeline.
-                    if (Configuration.SupportedFormats.IsSupported(def.File.MimeType))
-                        tasks.Add(inputBlock.SendAsync((fileName, stream, def), _cancellationToken));
+                    if (Configuration.SupportedFormats.IsSupported(definition.File.MimeType))
+                        tasks.Add(inputBlock.SendAsync((fileName, stream, definition), _cancellationToken));
                 }
 
                 await Task.WhenAll(tasks);
@@ -222,10 +222,10 @@ namespace QuickImage
 
         private void imageListView_MouseDoubleClick(object sender, MouseEventArgs e)
         {
-            ListView me = (ListView)sender;
-            ListViewHitTestInfo info = me.HitTest(e.X, e.Y);
+            ListView listView = (ListView)sender;
+            ListViewHitTestInfo hitTest = listView.HitTest(e.X, e.Y);
             // Clicks outside the items area do nothing.
-            switch (info.Location)
+            switch (hitTest.Location)
             {
                 case ListViewHitTestLocations.None:
                 case ListViewHitTestLocations.BelowClientArea:
@@ -236,7 +236,7 @@ namespace QuickImage
             }
 
 
-            ListViewItem item = info.Item;
+            ListViewItem item = hitTest.Item;
 
             if (item == null)
                 return;
@@ -245,10 +245,9 @@ namespace QuickImage
             // before a new one is made.
             if (_previewForm != null)
             {
-                Utilities.Miscellaneous.InvokeIfRequired(_previewForm, (PreviewForm form) =>
+                _previewForm.InvokeIfRequired(form =>
                 {
                     form.Close();
-                    form = null;
                 });
             }
 

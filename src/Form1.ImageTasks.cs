@@ -78,17 +78,17 @@ namespace QuickImage
 
                 // Only results whose file is already in _searchStore are shown; database hits for
                 // files that were never listed are skipped.
-                await foreach (var p in _quickImageDatabase
+                await foreach (var image in _quickImageDatabase
                     .Search(keywords, _quickImageSearchType, _quickImageSearchParameters,
                         _combinedSearchSelectionCancellationToken)
                     .WithCancellation(_combinedSearchSelectionCancellationToken))
-                    if (_searchStore.TryGetValue(p.File, out var listViewItem))
+                    if (_searchStore.TryGetValue(image.File, out var listViewItem))
                     {
                         // A matching item gets its directory group back when one exists; without a
                         // group entry it is added ungrouped.
                         var directoryName = Path.GetDirectoryName(listViewItem.Name);
-                        if (_imageListViewGroupDictionary.TryGetValue(directoryName, out var value))
-                            listViewItem.Group = value;
+                        if (_imageListViewGroupDictionary.TryGetValue(directoryName, out var group))
+                            listViewItem.Group = group;
                         imageListView.InvokeIfRequired(view => { view.Items.Add(listViewItem); });
                     }
             }
@@ -96,7 +96,7 @@ namespace QuickImage
             {
                 // Errors and cancellation end the search quietly; the view keeps whatever matches
                 // were added so far.
-                Log.Error(e, $@"Error while searching.");
+                Log.Error(e, "Error while searching.");
             }
             finally
             {
@@ -141,16 +141,16 @@ namespace QuickImage
                         var directory = Path.GetDirectoryName(fileName);
                         // Creates a group named after the directory when none exists yet, so every
                         // restored item ends up in a group keyed by its folder.
-                        if (!_imageListViewGroupDictionary.TryGetValue(directory, out var value1))
+                        if (!_imageListViewGroupDictionary.TryGetValue(directory, out var group))
                         {
-                            value1 = new ListViewGroup(directory, HorizontalAlignment.Left)
+                            group = new ListViewGroup(directory, HorizontalAlignment.Left)
                             {
                                 Name = directory
                             };
-                            _imageListViewGroupDictionary.TryAdd(directory, value1);
+                            _imageListViewGroupDictionary.TryAdd(directory, group);
                         }
 
-                        item.Group = value1;
+                        item.Group = group;
                         items.Add(item);
                     }
 
@@ -166,7 +166,7 @@ namespace QuickImage
             }
             catch (Exception e)
             {
-                Log.Error(e, $@"Unable to add back items after search.");
+                Log.Error(e, "Unable to add back items after search.");
             }
             finally
             {

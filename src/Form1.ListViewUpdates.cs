@@ -17,7 +17,7 @@ namespace QuickImage
 {
     public partial class Form1 : Form
     {
-        private void OnListViewItemsProgress(object sender, ImageListViewItemProgress<ListViewItem> e)
+        private void OnOcrImagesProgress(object sender, ImageListViewItemProgress<ListViewItem> e)
         {
             switch (e)
             {
@@ -52,12 +52,12 @@ namespace QuickImage
                 // Detaches once every item has reported, so a later operation that attaches its
                 // own handler to the same progress object does not also run this one, and gives
                 // back the list lock that OcrImagesAsync took.
-                _listViewItemProgress.ProgressChanged -= OnListViewItemsProgress;
+                _listViewItemProgress.ProgressChanged -= OnOcrImagesProgress;
                 _imageListViewLock.Release();
             }
         }
 
-        private void OnQuickImageListViewProgress(object sender,
+        private void OnConvertImagesProgress(object sender,
             ImageListViewItemProgress<(ListViewItem Item, Database.QuickImage Image)> e)
         {
             switch (e)
@@ -123,14 +123,14 @@ namespace QuickImage
             // lock released; if fewer reports arrive, the lock is never released.
             if (toolStripProgressBar1.Value == toolStripProgressBar1.Maximum)
             {
-                _quickImageListViewProgress.ProgressChanged -= OnQuickImageListViewProgress;
+                _quickImageListViewProgress.ProgressChanged -= OnConvertImagesProgress;
                 // Releases the lock taken before the batch started. This must happen exactly once
                 // per batch, and only after the last item has been redrawn.
                 _imageListViewLock.Release();
             }
         }
 
-        private void OnQuickImageListViewOcrProgress(object sender,
+        private void OnRenameImageProgress(object sender,
             ImageListViewItemProgress<(ListViewItem Item, Database.QuickImage Image)> e)
         {
             switch (e)
@@ -187,12 +187,12 @@ namespace QuickImage
                 // Detaches from _quickImageListViewProgress, the same object this handler is
                 // expected to be attached to, so the next batch on that object does not run it
                 // again.
-                _quickImageListViewProgress.ProgressChanged -= OnQuickImageListViewOcrProgress;
+                _quickImageListViewProgress.ProgressChanged -= OnRenameImageProgress;
                 _imageListViewLock.Release();
             }
         }
 
-        private void OverwriteRename(object sender,
+        private void OnMoveImagesProgress(object sender,
             ImageListViewItemProgress<(ListViewItem Item, Database.QuickImage Image)> e)
         {
             switch (e)
@@ -248,7 +248,7 @@ namespace QuickImage
 
             if (toolStripProgressBar1.Value == toolStripProgressBar1.Maximum)
             {
-                _quickImageListViewProgress.ProgressChanged -= OverwriteRename;
+                _quickImageListViewProgress.ProgressChanged -= OnMoveImagesProgress;
                 _imageListViewLock.Release();
             }
         }
@@ -289,7 +289,7 @@ namespace QuickImage
             }
         }
 
-        private void OnListViewItemFinished(object sender, ImageListViewItemProgress<ListViewItem> e)
+        private void OnSynchronizeTagsProgress(object sender, ImageListViewItemProgress<ListViewItem> e)
         {
             switch (e)
             {
@@ -311,7 +311,7 @@ namespace QuickImage
 
             if (toolStripProgressBar1.Value == toolStripProgressBar1.Maximum)
             {
-                _listViewItemProgress.ProgressChanged -= OnListViewItemFinished;
+                _listViewItemProgress.ProgressChanged -= OnSynchronizeTagsProgress;
                 // Unlike the tag-only handlers, this one also releases the list view lock, because
                 // it finishes a batch that held it.
                 _imageListViewLock.Release();
@@ -365,7 +365,7 @@ namespace QuickImage
         /// run in the background, and tags reach the UI one at a time through the buffer, drained
         /// while the application is idle.
         /// </summary>
-        private void SelectTags(ListViewItem[] enumerable)
+        private void SelectTags(ListViewItem[] items)
         {
             // A new selection cancels the one still running.
             _selectionCancellationTokenSource?.Cancel();
@@ -374,9 +374,6 @@ namespace QuickImage
 
             BufferBlock<string> bufferBlock = new BufferBlock<string>(
                 new DataflowBlockOptions {CancellationToken = _combinedSelectionCancellationToken});
-
-            Action<Form1> selectingFilesAction = null;
-            Action<Form1> selectingFilesFailedAction = null;
 
             // Takes at most one tag per idle event, so the UI stays responsive while many tags are
             // applied. The handler detaches itself when the selection is cancelled, when the
@@ -466,15 +463,15 @@ namespace QuickImage
 
                     // The status text and the idle handler are set on the UI thread. The handler
                     // starts draining the buffer while tags are still being sent.
-                    this.InvokeIfRequired(selectingFilesAction ?? (selectingFilesAction = form =>
+                    this.InvokeIfRequired(form =>
                     {
                         form.toolStripStatusLabel1.Text = "Selecting items...";
                         Application.Idle += OnApplicationOnIdle;
-                    }));
+                    });
 
                     ConcurrentBag<Task> tasks = new ConcurrentBag<Task>();
 
-                    foreach (var item in enumerable)
+                    foreach (var item in items)
                     {
                         await foreach (var tag in _quickImageDatabase
                             .GetTags(item.Name, _combinedSelectionCancellationToken)
@@ -499,11 +496,11 @@ namespace QuickImage
                     // On any failure, including cancellation, the idle handler is detached on the
                     // UI thread. The buffer is then never completed, so the end-of-selection
                     // message is not shown.
-                    this.InvokeIfRequired(selectingFilesFailedAction ?? (selectingFilesFailedAction = form =>
+                    this.InvokeIfRequired(form =>
                     {
                         form.toolStripStatusLabel1.Text = "Failed selecting items.";
                         Application.Idle -= OnApplicationOnIdle;
-                    }));
+                    });
 
                     Log.Warning(ex, "Could not select items.");
                 }
@@ -512,13 +509,13 @@ namespace QuickImage
             SelectItems();
         }
 
-        private async Task AddImageToListView(Database.QuickImage tuple)
+        private async Task AddImageToListView(Database.QuickImage image)
         {
             try
             {
-                var file = tuple.File;
-                var tags = tuple.Tags;
-                var thumbnail = tuple.Thumbnail;
+                var file = image.File;
+                var tags = image.Tags;
+                var thumbnail = image.Thumbnail;
 
                 // The list view is keyed by full path, so loading the same file twice is reported
                 // and skipped.

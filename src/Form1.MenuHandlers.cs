@@ -199,7 +199,7 @@ namespace QuickImage
             toolStripProgressBar1.Maximum = selectedImageItemCount;
             toolStripProgressBar1.Value = 0;
 
-            toolStripStatusLabel1.Text = $"Stripping tags...";
+            toolStripStatusLabel1.Text = "Stripping tags...";
 
             this._listViewItemProgress.ProgressChanged += OnStripTagsProgress;
             try

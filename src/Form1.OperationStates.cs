@@ -175,7 +175,7 @@ namespace QuickImage
                     }
                 }
 
-                Miscellaneous.InvokeIfRequired(this.mainForm, form =>
+                this.mainForm.InvokeIfRequired(form =>
                 {
                     form.toolStripStatusLabel1.Text = $"File {item.Name} scanned for drag and drop...";
                 });
@@ -197,7 +197,7 @@ namespace QuickImage
             /// </summary>
             internal void OnScanCompleted(Task task)
             {
-                this.mainForm.toolStripStatusLabel1.Text = $"All files scanned for drag and drop.";
+                this.mainForm.toolStripStatusLabel1.Text = "All files scanned for drag and drop.";
                 this.mainForm.toolStripProgressBar1.Increment(1);
             }
 
@@ -212,7 +212,7 @@ namespace QuickImage
 
                 await Miscellaneous.CopyFileAsync(item.Item1, destination, this.mainForm._cancellationToken);
 
-                Miscellaneous.InvokeIfRequired(this.mainForm, form =>
+                this.mainForm.InvokeIfRequired(form =>
                 {
                     form.toolStripStatusLabel1.Text = $"File {item.Item1} does not need conversion for drag and drop...";
                 });
@@ -222,7 +222,7 @@ namespace QuickImage
 
             internal void OnCopyCompleted(Task task)
             {
-                this.mainForm.toolStripStatusLabel1.Text = $"Conversion complete for drag and drop.";
+                this.mainForm.toolStripStatusLabel1.Text = "Conversion complete for drag and drop.";
                 this.mainForm.toolStripProgressBar1.Increment(1);
             }
 
@@ -239,7 +239,7 @@ namespace QuickImage
 
                 await Miscellaneous.CopyFileAsync(imageStream, jpegDestination, this.mainForm._cancellationToken);
 
-                Miscellaneous.InvokeIfRequired(this.mainForm, form =>
+                this.mainForm.InvokeIfRequired(form =>
                 {
                     form.toolStripStatusLabel1.Text = $"File {file.Item1} converted to JPEG for drag and drop...";
                 });
@@ -249,7 +249,7 @@ namespace QuickImage
 
             internal void OnJpegConversionCompleted(Task task)
             {
-                this.mainForm.toolStripStatusLabel1.Text = $"Conversion complete for drag and drop.";
+                this.mainForm.toolStripStatusLabel1.Text = "Conversion complete for drag and drop.";
                 this.mainForm.toolStripProgressBar1.Increment(1);
             }
 
@@ -262,7 +262,7 @@ namespace QuickImage
 
                 await Miscellaneous.CopyFileAsync(imageStream, pngDestination, this.mainForm._cancellationToken);
 
-                Miscellaneous.InvokeIfRequired(this.mainForm, form =>
+                this.mainForm.InvokeIfRequired(form =>
                 {
                     form.toolStripStatusLabel1.Text = $"File {file.Item1} converted to PNG for drag and drop...";
                 });
@@ -272,7 +272,7 @@ namespace QuickImage
 
             internal void OnPngConversionCompleted(Task task)
             {
-                this.mainForm.toolStripStatusLabel1.Text = $"Conversion complete for drag and drop.";
+                this.mainForm.toolStripStatusLabel1.Text = "Conversion complete for drag and drop.";
                 this.mainForm.toolStripProgressBar1.Increment(1);
             }
 
@@ -285,7 +285,7 @@ namespace QuickImage
 
                 await Miscellaneous.CopyFileAsync(imageStream, bmpDestination, this.mainForm._cancellationToken);
 
-                Miscellaneous.InvokeIfRequired(this.mainForm, form =>
+                this.mainForm.InvokeIfRequired(form =>
                 {
                     form.toolStripStatusLabel1.Text = $"File {file.Item1} converted to BMP for drag and drop...";
                 });
@@ -295,7 +295,7 @@ namespace QuickImage
 
             internal void OnBmpConversionCompleted(Task task)
             {
-                this.mainForm.toolStripStatusLabel1.Text = $"Conversion complete for drag and drop.";
+                this.mainForm.toolStripStatusLabel1.Text = "Conversion complete for drag and drop.";
                 this.mainForm.toolStripProgressBar1.Increment(1);
             }
 
@@ -328,7 +328,7 @@ namespace QuickImage
                 }
                 catch
                 {
-                    Miscellaneous.InvokeIfRequired(this.mainForm, form =>
+                    this.mainForm.InvokeIfRequired(form =>
                     {
                         form.toolStripStatusLabel1.Text = $"Failed to strip IPTC tags for file {file} for drag and drop...";
                     });
@@ -336,7 +336,7 @@ namespace QuickImage
                     return string.Empty;
                 }
 
-                Miscellaneous.InvokeIfRequired(this.mainForm, form =>
+                this.mainForm.InvokeIfRequired(form =>
                 {
                     form.toolStripStatusLabel1.Text = $"Stripped IPTC tags from file {file} for drag and drop...";
                 });
@@ -346,7 +346,7 @@ namespace QuickImage
 
             internal void OnStripCompleted(Task task)
             {
-                this.mainForm.toolStripStatusLabel1.Text = $"All tags stripped for drag and drop.";
+                this.mainForm.toolStripStatusLabel1.Text = "All tags stripped for drag and drop.";
                 this.mainForm.toolStripProgressBar1.Increment(1);
             }
 

@@ -241,7 +241,7 @@ namespace QuickImage
             // The progress bar is set up before the lock is taken. If the wait is cancelled, the
             // bar keeps these values.
             try { await _imageListViewLock.WaitAsync(cancellationToken); } catch { return; }
-            _listViewItemProgress.ProgressChanged += OnListViewItemsProgress;
+            _listViewItemProgress.ProgressChanged += OnOcrImagesProgress;
 
             try
             {
@@ -250,7 +250,7 @@ namespace QuickImage
             catch (Exception exception)
             {
                 Log.Error(exception, "Error while scanning text in images.");
-                _listViewItemProgress.ProgressChanged -= OnListViewItemsProgress;
+                _listViewItemProgress.ProgressChanged -= OnOcrImagesProgress;
                 _imageListViewLock.Release();
             }
         }
@@ -264,7 +264,7 @@ namespace QuickImage
             toolStripProgressBar1.Value = 0;
             toolStripStatusLabel1.Text = "Converting images...";
             try { await _imageListViewLock.WaitAsync(cancellationToken); } catch { return; }
-            _quickImageListViewProgress.ProgressChanged += OnQuickImageListViewProgress;
+            _quickImageListViewProgress.ProgressChanged += OnConvertImagesProgress;
 
             try
             {
@@ -273,7 +273,7 @@ namespace QuickImage
             catch (Exception exception)
             {
                 Log.Error(exception, "Error while converting images.");
-                _quickImageListViewProgress.ProgressChanged -= OnQuickImageListViewProgress;
+                _quickImageListViewProgress.ProgressChanged -= OnConvertImagesProgress;
                 _imageListViewLock.Release();
             }
         }
@@ -286,7 +286,7 @@ namespace QuickImage
             toolStripProgressBar1.Value = 0;
             toolStripStatusLabel1.Text = "Renaming image...";
             try { await _imageListViewLock.WaitAsync(cancellationToken); } catch { return; }
-            _quickImageListViewProgress.ProgressChanged += OnQuickImageListViewOcrProgress;
+            _quickImageListViewProgress.ProgressChanged += OnRenameImageProgress;
 
             try
             {
@@ -299,7 +299,7 @@ namespace QuickImage
             catch (Exception exception)
             {
                 Log.Error(exception, "Error while renaming image.");
-                _quickImageListViewProgress.ProgressChanged -= OnQuickImageListViewOcrProgress;
+                _quickImageListViewProgress.ProgressChanged -= OnRenameImageProgress;
                 _imageListViewLock.Release();
             }
         }
@@ -313,7 +313,7 @@ namespace QuickImage
             toolStripProgressBar1.Value = 0;
             toolStripStatusLabel1.Text = "Moving images...";
             try { await _imageListViewLock.WaitAsync(cancellationToken); } catch { return; }
-            _quickImageListViewProgress.ProgressChanged += OverwriteRename;
+            _quickImageListViewProgress.ProgressChanged += OnMoveImagesProgress;
 
             try
             {
@@ -322,7 +322,7 @@ namespace QuickImage
             catch (Exception exception)
             {
                 Log.Error(exception, "Error while moving images.");
-                _quickImageListViewProgress.ProgressChanged -= OverwriteRename;
+                _quickImageListViewProgress.ProgressChanged -= OnMoveImagesProgress;
                 _imageListViewLock.Release();
             }
         }
