@@ -134,10 +134,10 @@ namespace QuickImage
             public long timestamp;
 
             /// <summary>
-            /// Returns (source path, temp directory, new base name, MIME type, original extension);
-            /// later stages read these by position.
+            /// Returns the source path, the temp directory, the new base name, the MIME type and the
+            /// original extension for the later stages.
             /// </summary>
-            internal async Task<(string, string, string, string, string)> ScanItemAsync(ListViewItem item)
+            internal async Task<(string Source, string Directory, string Name, string MimeType, string Extension)> ScanItemAsync(ListViewItem item)
             {
                 var mimeType = string.Empty;
 
@@ -206,15 +206,15 @@ namespace QuickImage
             /// and, when renamed, by base name.
             /// </summary>
             internal async Task<string> CopyWithoutConversionAsync(
-                (string, string, string, string, string) item)
+                (string Source, string Directory, string Name, string MimeType, string Extension) item)
             {
-                var destination = Path.Combine(item.Item2, item.Item3 + item.Item5);
+                var destination = Path.Combine(item.Directory, item.Name + item.Extension);
 
-                await Miscellaneous.CopyFileAsync(item.Item1, destination, this.mainForm._cancellationToken);
+                await Miscellaneous.CopyFileAsync(item.Source, destination, this.mainForm._cancellationToken);
 
                 this.mainForm.InvokeIfRequired(form =>
                 {
-                    form.toolStripStatusLabel1.Text = $"File {item.Item1} does not need conversion for drag and drop...";
+                    form.toolStripStatusLabel1.Text = $"File {item.Source} does not need conversion for drag and drop...";
                 });
 
                 return destination;
@@ -231,17 +231,17 @@ namespace QuickImage
             /// re-encoded.
             /// </summary>
             internal async Task<string> ConvertToJpegAsync(
-                (string, string, string, string, string) file)
+                (string Source, string Directory, string Name, string MimeType, string Extension) file)
             {
-                using var imageStream = await this.mainForm._imageTool.ConvertTo(file.Item1, MagickFormat.Jpeg, this.mainForm._cancellationToken);
+                using var imageStream = await this.mainForm._imageTool.ConvertTo(file.Source, MagickFormat.Jpeg, this.mainForm._cancellationToken);
 
-                var jpegDestination = Path.Combine(file.Item2, file.Item3 + ".jpg");
+                var jpegDestination = Path.Combine(file.Directory, file.Name + ".jpg");
 
                 await Miscellaneous.CopyFileAsync(imageStream, jpegDestination, this.mainForm._cancellationToken);
 
                 this.mainForm.InvokeIfRequired(form =>
                 {
-                    form.toolStripStatusLabel1.Text = $"File {file.Item1} converted to JPEG for drag and drop...";
+                    form.toolStripStatusLabel1.Text = $"File {file.Source} converted to JPEG for drag and drop...";
                 });
 
                 return jpegDestination;
@@ -254,17 +254,17 @@ namespace QuickImage
             }
 
             internal async Task<string> ConvertToPngAsync(
-                (string, string, string, string, string) file)
+                (string Source, string Directory, string Name, string MimeType, string Extension) file)
             {
-                using var imageStream = await this.mainForm._imageTool.ConvertTo(file.Item1, MagickFormat.Png, this.mainForm._cancellationToken);
+                using var imageStream = await this.mainForm._imageTool.ConvertTo(file.Source, MagickFormat.Png, this.mainForm._cancellationToken);
 
-                var pngDestination = Path.Combine(file.Item2, file.Item3 + ".png");
+                var pngDestination = Path.Combine(file.Directory, file.Name + ".png");
 
                 await Miscellaneous.CopyFileAsync(imageStream, pngDestination, this.mainForm._cancellationToken);
 
                 this.mainForm.InvokeIfRequired(form =>
                 {
-                    form.toolStripStatusLabel1.Text = $"File {file.Item1} converted to PNG for drag and drop...";
+                    form.toolStripStatusLabel1.Text = $"File {file.Source} converted to PNG for drag and drop...";
                 });
 
                 return pngDestination;
@@ -277,17 +277,17 @@ namespace QuickImage
             }
 
             internal async Task<string> ConvertToBmpAsync(
-                (string, string, string, string, string) file)
+                (string Source, string Directory, string Name, string MimeType, string Extension) file)
             {
-                using var imageStream = await this.mainForm._imageTool.ConvertTo(file.Item1, MagickFormat.Bmp, this.mainForm._cancellationToken);
+                using var imageStream = await this.mainForm._imageTool.ConvertTo(file.Source, MagickFormat.Bmp, this.mainForm._cancellationToken);
 
-                var bmpDestination = Path.Combine(file.Item2, file.Item3 + ".bmp");
+                var bmpDestination = Path.Combine(file.Directory, file.Name + ".bmp");
 
                 await Miscellaneous.CopyFileAsync(imageStream, bmpDestination, this.mainForm._cancellationToken);
 
                 this.mainForm.InvokeIfRequired(form =>
                 {
-                    form.toolStripStatusLabel1.Text = $"File {file.Item1} converted to BMP for drag and drop...";
+                    form.toolStripStatusLabel1.Text = $"File {file.Source} converted to BMP for drag and drop...";
                 });
 
                 return bmpDestination;
@@ -355,14 +355,14 @@ namespace QuickImage
             /// excluded by configuration, JPEG is the chosen target, and the source is not already
             /// JPEG; an item that fails every conversion test falls to the plain copy.
             /// </summary>
-            internal bool ShouldConvertToJpeg((string, string, string, string, string) item)
+            internal bool ShouldConvertToJpeg((string Source, string Directory, string Name, string MimeType, string Extension) item)
             {
                 return this.mainForm.Configuration.OutboundDragDrop.ConvertOnDragDrop
-                    && !this.mainForm.Configuration.SupportedFormats.IsSupportedVideo(item.Item4)
-                    && !this.mainForm.Configuration.OutboundDragDrop.DragDropConvertExclude.IsExcludedImage(item.Item4)
-                    && this.mainForm.Configuration.SupportedFormats.IsSupported(item.Item4)
+                    && !this.mainForm.Configuration.SupportedFormats.IsSupportedVideo(item.MimeType)
+                    && !this.mainForm.Configuration.OutboundDragDrop.DragDropConvertExclude.IsExcludedImage(item.MimeType)
+                    && this.mainForm.Configuration.SupportedFormats.IsSupported(item.MimeType)
                     && this.mainForm.Configuration.OutboundDragDrop.DragDropConvertType == "image/jpeg"
-                    && item.Item4 != "image/jpeg";
+                    && item.MimeType != "image/jpeg";
             }
 
             /// <summary>
@@ -374,14 +374,14 @@ namespace QuickImage
                 return this.mainForm.Configuration.OutboundDragDrop.StripTagsOnDragDrop;
             }
 
-            internal bool ShouldConvertToPng((string, string, string, string, string) item)
+            internal bool ShouldConvertToPng((string Source, string Directory, string Name, string MimeType, string Extension) item)
             {
                 return this.mainForm.Configuration.OutboundDragDrop.ConvertOnDragDrop
-                    && !this.mainForm.Configuration.SupportedFormats.IsSupportedVideo(item.Item4)
-                    && !this.mainForm.Configuration.OutboundDragDrop.DragDropConvertExclude.IsExcludedImage(item.Item4)
-                    && this.mainForm.Configuration.SupportedFormats.IsSupported(item.Item4)
+                    && !this.mainForm.Configuration.SupportedFormats.IsSupportedVideo(item.MimeType)
+                    && !this.mainForm.Configuration.OutboundDragDrop.DragDropConvertExclude.IsExcludedImage(item.MimeType)
+                    && this.mainForm.Configuration.SupportedFormats.IsSupported(item.MimeType)
                     && this.mainForm.Configuration.OutboundDragDrop.DragDropConvertType == "image/png"
-                    && item.Item4 != "image/png";
+                    && item.MimeType != "image/png";
             }
 
             internal bool ShouldStripTagsAfterPng(string file)
@@ -389,14 +389,14 @@ namespace QuickImage
                 return this.mainForm.Configuration.OutboundDragDrop.StripTagsOnDragDrop;
             }
 
-            internal bool ShouldConvertToBmp((string, string, string, string, string) item)
+            internal bool ShouldConvertToBmp((string Source, string Directory, string Name, string MimeType, string Extension) item)
             {
                 return this.mainForm.Configuration.OutboundDragDrop.ConvertOnDragDrop
-                    && !this.mainForm.Configuration.SupportedFormats.IsSupportedVideo(item.Item4)
-                    && !this.mainForm.Configuration.OutboundDragDrop.DragDropConvertExclude.IsExcludedImage(item.Item4)
-                    && this.mainForm.Configuration.SupportedFormats.IsSupported(item.Item4)
+                    && !this.mainForm.Configuration.SupportedFormats.IsSupportedVideo(item.MimeType)
+                    && !this.mainForm.Configuration.OutboundDragDrop.DragDropConvertExclude.IsExcludedImage(item.MimeType)
+                    && this.mainForm.Configuration.SupportedFormats.IsSupported(item.MimeType)
                     && this.mainForm.Configuration.OutboundDragDrop.DragDropConvertType == "image/bmp"
-                    && item.Item4 != "image/bmp";
+                    && item.MimeType != "image/bmp";
             }
 
             internal bool ShouldStripTagsAfterBmp(string file)
