@@ -128,7 +128,7 @@ namespace QuickImage.Database
 
         private async Task SetAutoVacuum(CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             // A cancelled wait returns without taking the lock, so the finally below must not run
             // and release a permit that was never acquired.
@@ -143,7 +143,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var sqliteCommand = new SQLiteCommand(SetAutoVacuumSql, sqliteConnection);
                 await sqliteCommand.ExecuteNonQueryAsync(cancellationToken);
@@ -160,7 +160,7 @@ namespace QuickImage.Database
         /// </summary>
         private async Task CreateDatabase(CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
             
             try
             {
@@ -173,7 +173,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 // SQLite takes the auto vacuum mode only before the first table is created.
                 using (var autoVacuumCommand = new SQLiteCommand(SetAutoVacuumSql, sqliteConnection))
@@ -204,7 +204,7 @@ namespace QuickImage.Database
         /// </summary>
         public bool Exists(string file, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -217,7 +217,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 sqliteConnection.Open();
                 using var sqliteCommand = new SQLiteCommand(CheckForFileSql, sqliteConnection);
                 sqliteCommand.Parameters.AddRange(new[]
@@ -231,8 +231,8 @@ namespace QuickImage.Database
                 {
                     // A count that is not a long is turned into -1, which counts as present
                     // because only 0 means absent.
-                    if (sqlDataReader[0] is long l)
-                        count = l;
+                    if (sqlDataReader[0] is long storedCount)
+                        count = storedCount;
                     else
                         count = -1;
                     break;
@@ -252,7 +252,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task<bool> ExistsAsync(string file, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -265,7 +265,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var sqliteCommand = new SQLiteCommand(CheckForFileSql, sqliteConnection);
                 sqliteCommand.Parameters.AddRange(new[]
@@ -277,8 +277,8 @@ namespace QuickImage.Database
                 var count = 0L;
                 while (await sqlDataReader.ReadAsync(cancellationToken))
                 {
-                    if (sqlDataReader[0] is long l)
-                        count = l;
+                    if (sqlDataReader[0] is long storedCount)
+                        count = storedCount;
                     else
                         count = -1;
                     break;
@@ -297,7 +297,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task<long> CountAsync(CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -310,7 +310,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var sqliteCommand = new SQLiteCommand(CountImagesSql, sqliteConnection);
                 sqliteCommand.Prepare();
@@ -318,7 +318,7 @@ namespace QuickImage.Database
                 var count = 0L;
                 while (await sqlDataReader.ReadAsync(cancellationToken))
                 {
-                    if (sqlDataReader[0] is long l) count = l;
+                    if (sqlDataReader[0] is long storedCount) count = storedCount;
                     else
                     {
                         count = -1;
@@ -339,7 +339,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task<bool> RemoveImageAsync(string file, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -352,7 +352,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var transaction = sqliteConnection.BeginTransaction();
                 using var sqliteCommand = new SQLiteCommand(RemoveImageSql, sqliteConnection, transaction);
@@ -388,7 +388,7 @@ namespace QuickImage.Database
         public async Task<bool> AddImageAsync(string file, Digest hash, IEnumerable<string> keywords, Bitmap thumbnail,
             CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -405,7 +405,7 @@ namespace QuickImage.Database
                 // leaveOpen is true so closing the GZip stream flushes its final block while the
                 // MemoryStream stays usable for reading the compressed bytes afterwards.
                 using var bitmapZipStream = new GZipStream(bitmapMemoryStream, CompressionMode.Compress, true);
-                thumbnail.Save(bitmapZipStream, System.Drawing.Imaging.ImageFormat.Bmp);
+                thumbnail.Save(bitmapZipStream, ImageFormat.Bmp);
                 // The GZip stream must be closed before Length or ToArray are read, otherwise the
                 // trailing compressed data is not yet in the MemoryStream and the stored thumbnail
                 // cannot be decompressed.
@@ -414,7 +414,7 @@ namespace QuickImage.Database
                 // use the whole stream from byte 0, so the full GZip output is what goes into the
                 // Thumbnail column.
                 bitmapMemoryStream.Position = 9;
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var transaction = sqliteConnection.BeginTransaction();
                 try
@@ -473,7 +473,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task<bool> StripTagsAsync(string file, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -486,7 +486,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var transaction = sqliteConnection.BeginTransaction();
                 try
@@ -521,7 +521,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task<bool> RemoveTagsAsync(string file, IEnumerable<string> keywords, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -534,7 +534,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var transaction = sqliteConnection.BeginTransaction();
                 try
@@ -593,7 +593,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task<bool> AddTagsAsync(string file, IEnumerable<string> keywords, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -606,7 +606,7 @@ namespace QuickImage.Database
             
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var transaction = sqliteConnection.BeginTransaction();
                 try
@@ -643,12 +643,12 @@ namespace QuickImage.Database
                     // Adding to the set keeps existing tags and ignores duplicates, compared by
                     // exact ordinal match.
                     tagWords.UnionWith(newTagsList);
-                    var tags2 = new Csv(tagWords);
+                    var newTags = new Csv(tagWords);
                     using var updateTagsSqliteCommand = new SQLiteCommand(UpdateImageTagsSql, sqliteConnection, transaction);
                     updateTagsSqliteCommand.Parameters.AddRange(new[]
                     {
                         new SQLiteParameter("@file", file),
-                        new SQLiteParameter("@tags", tags2)
+                        new SQLiteParameter("@tags", newTags)
                     });
                     updateTagsSqliteCommand.Prepare();
                     await updateTagsSqliteCommand.ExecuteNonQueryAsync(cancellationToken);
@@ -678,16 +678,16 @@ namespace QuickImage.Database
         {
             // The comparer decides how keywords match tags: ignoring case by default, exact only
             // with CaseSensitive.
-            var ciKeywords = StringComparer.OrdinalIgnoreCase;
+            var keywordComparer = StringComparer.OrdinalIgnoreCase;
             var stringComparison = StringComparison.OrdinalIgnoreCase;
             var caseSensitive = searchParameters.HasFlag(QuickImageSearchParameters.CaseSensitive);
             if (caseSensitive)
             {
-                ciKeywords = StringComparer.Ordinal;
+                keywordComparer = StringComparer.Ordinal;
                 stringComparison = StringComparison.Ordinal;
             }
 
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -700,23 +700,23 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var sqliteCommand = new SQLiteCommand(RetrieveImagesSql, sqliteConnection);
                 sqliteCommand.Prepare();
                 using var sqlDataReader = await sqliteCommand.ExecuteReaderAsync(cancellationToken);
                 // Duplicate keywords collapse under the chosen comparer, so with case ignored
                 // "Cat" and "cat" count once.
-                var tags = new HashSet<string>(keywords, ciKeywords);
+                var searchKeywords = new HashSet<string>(keywords, keywordComparer);
                 // With Split, each keyword also adds its whitespace-separated words while keeping
                 // the whole phrase. For example, "red car" yields "red car", "red" and "car". A
                 // copy is enumerated because the set is changed inside the loop.
                 if (searchParameters.HasFlag(QuickImageSearchParameters.Split))
-                    foreach (var tag in new HashSet<string>(tags))
+                    foreach (var tag in new HashSet<string>(searchKeywords))
                         foreach (var splitTag in Regex.Split(tag, @"\s+",
                             RegexOptions.Compiled))
                             if (!string.IsNullOrEmpty(splitTag))
-                                tags.Add(splitTag);
+                                searchKeywords.Add(splitTag);
                 while (await sqlDataReader.ReadAsync(cancellationToken))
                 {
                     var fileName = Path.GetFileNameWithoutExtension((string) sqlDataReader["File"]);
@@ -741,31 +741,31 @@ namespace QuickImage.Database
                             // All: the row is skipped when some keyword is missing from the tags
                             // and, with Metadata, not every keyword occurs within the file name.
                             // An empty keyword set matches every tagged row.
-                            if (tags.Except(fileTagsHashSet, ciKeywords).Any() &&
+                            if (searchKeywords.Except(fileTagsHashSet, keywordComparer).Any() &&
                                 (!searchParameters.HasFlag(QuickImageSearchParameters.Metadata)
-                                    || !tags.All(tag => fileName.IndexOf(tag, stringComparison) != -1))) continue;
+                                    || !searchKeywords.All(tag => fileName.IndexOf(tag, stringComparison) != -1))) continue;
                             break;
                         case QuickImageSearchType.Any:
                             // Any: the row is skipped when no keyword is among the tags and, with
                             // Metadata, no keyword occurs within the file name. An empty keyword
                             // set matches nothing.
-                            if (!tags.Intersect(fileTagsHashSet, ciKeywords).Any() &&
+                            if (!searchKeywords.Intersect(fileTagsHashSet, keywordComparer).Any() &&
                                 (!searchParameters.HasFlag(QuickImageSearchParameters.Metadata)
-                                    || !tags.Any(tag => fileName.IndexOf(tag, stringComparison) != -1))) continue;
+                                    || !searchKeywords.Any(tag => fileName.IndexOf(tag, stringComparison) != -1))) continue;
                             break;
                     }
-                    var bitmapBuffer = Convert.FromBase64String((string) sqlDataReader["Hash"]);
-                    var bitmapTimestampCoefficients = new Digest() {Coefficients = bitmapBuffer};
+                    var hashBytes = Convert.FromBase64String((string) sqlDataReader["Hash"]);
+                    var hash = new Digest() {Coefficients = hashBytes};
                     Bitmap thumbnail = null;
                     if (!(sqlDataReader["Thumbnail"] is DBNull))
                     {
                         // Column 4 is Thumbnail in the table definition; this index depends on the
                         // column order of SELECT *.
-                        using (var inMs = sqlDataReader.GetStream(4))
+                        using (var zipStream = sqlDataReader.GetStream(4))
                         {
-                            inMs.Position = 0;
-                            using (var ms = new GZipStream(inMs, CompressionMode.Decompress))
-                            using (var image = System.Drawing.Image.FromStream(ms))
+                            zipStream.Position = 0;
+                            using (var gZipStream = new GZipStream(zipStream, CompressionMode.Decompress))
+                            using (var image = Image.FromStream(gZipStream))
                             {
                                 // The image is copied into a new Bitmap so it stays usable after
                                 // the streams it was decoded from are closed.
@@ -775,7 +775,7 @@ namespace QuickImage.Database
                     }
                     yield return new QuickImage(
 	                    (string) sqlDataReader["File"],
-                        bitmapTimestampCoefficients,
+                        hash,
                         (string[]) fileTags,
                         thumbnail);
                 }
@@ -792,7 +792,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task<QuickImage> GetImageAsync(string file, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -805,7 +805,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var sqliteCommand = new SQLiteCommand(RetrieveImageSql, sqliteConnection);
                 sqliteCommand.Parameters.AddRange(new[]
@@ -838,7 +838,7 @@ namespace QuickImage.Database
                         {
                             zipStream.Position = 0;
                             using (var gZipStream = new GZipStream(zipStream, CompressionMode.Decompress))
-	                        using (var image = System.Drawing.Image.FromStream(gZipStream))
+	                        using (var image = Image.FromStream(gZipStream))
 	                        {
 		                        thumbnail = new Bitmap(image);
 	                        }
@@ -864,7 +864,7 @@ namespace QuickImage.Database
         /// </summary>
         public async IAsyncEnumerable<QuickImage> GetAll([EnumeratorCancellation] CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -877,7 +877,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var sqliteCommand = new SQLiteCommand(RetrieveImagesSql, sqliteConnection);
                 sqliteCommand.Prepare();
@@ -904,7 +904,7 @@ namespace QuickImage.Database
                         {
                             zipStream.Position = 0;
                             using (var gZipStream = new GZipStream(zipStream, CompressionMode.Decompress))
-                            using (var image = System.Drawing.Image.FromStream(gZipStream))
+                            using (var image = Image.FromStream(gZipStream))
                             {
                                 thumbnail = new Bitmap(image);
                             }
@@ -931,7 +931,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task SetFile(string file, Digest hash, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -944,7 +944,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var transaction = sqliteConnection.BeginTransaction();
                 using var sqliteCommand = new SQLiteCommand(UpdateFileHashSql, sqliteConnection, transaction);
@@ -979,7 +979,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task<bool> SetFile(string from, string to, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -992,7 +992,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var transaction = sqliteConnection.BeginTransaction();
                 using var sqliteCommand = new SQLiteCommand(UpdateFileSql, sqliteConnection, transaction);
@@ -1026,7 +1026,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task SetHash(string file, Digest hash, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -1039,7 +1039,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var transaction = sqliteConnection.BeginTransaction();
                 using var sqliteCommand = new SQLiteCommand(UpdateImageHashSql, sqliteConnection, transaction);
@@ -1072,7 +1072,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task SetThumbnail(string file, Bitmap thumbnail, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
             
             try
             {
@@ -1087,10 +1087,10 @@ namespace QuickImage.Database
             {
                 using var bitmapMemoryStream = new MemoryStream();
                 using var bitmapZipStream = new GZipStream(bitmapMemoryStream, CompressionMode.Compress, true);
-                thumbnail.Save(bitmapZipStream, System.Drawing.Imaging.ImageFormat.Bmp);
+                thumbnail.Save(bitmapZipStream, ImageFormat.Bmp);
                 bitmapZipStream.Close();
                 bitmapMemoryStream.Position = 9;
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var transaction = sqliteConnection.BeginTransaction();
                 try
@@ -1139,7 +1139,7 @@ namespace QuickImage.Database
         /// </summary>
         public async Task<Digest> GetHash(string file, CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -1152,7 +1152,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var sqliteCommand = new SQLiteCommand(RetrieveImageHashSql, sqliteConnection);
                 sqliteCommand.Parameters.AddRange(new[]
@@ -1164,11 +1164,10 @@ namespace QuickImage.Database
                 while (await sqlDataReader.ReadAsync(cancellationToken))
                 {
                     var hashBytes = Convert.FromBase64String((string) sqlDataReader["Hash"]);
-                    var hash = new Digest
+                    return new Digest
                     {
                         Coefficients = hashBytes
                     };
-                    return hash;
                 }
             }
             finally
@@ -1184,7 +1183,7 @@ namespace QuickImage.Database
         /// </summary>
         public async IAsyncEnumerable<string> GetTags(string file, [EnumeratorCancellation] CancellationToken cancellationToken)
         {
-            var connectionString = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
+            var connectionStringBuilder = new SQLiteConnectionStringBuilder { ConnectionString = DatabaseConnectionString };
 
             try
             {
@@ -1197,7 +1196,7 @@ namespace QuickImage.Database
 
             try
             {
-                using var sqliteConnection = new SQLiteConnection(connectionString.ConnectionString);
+                using var sqliteConnection = new SQLiteConnection(connectionStringBuilder.ConnectionString);
                 await sqliteConnection.OpenAsync(cancellationToken);
                 using var sqliteCommand = new SQLiteCommand(RetrieveImageTagsSql, sqliteConnection);
                 sqliteCommand.Parameters.AddRange(new[]
@@ -1230,10 +1229,10 @@ namespace QuickImage.Database
         /// Passes the thumbnail on as a Bitmap; the cast throws when it is some other kind of
         /// image.
         /// </summary>
-        public async Task<bool> AddImageAsync(QuickImage destinationImage, CancellationToken cancellationToken)
+        public async Task<bool> AddImageAsync(QuickImage image, CancellationToken cancellationToken)
         {
-            return await AddImageAsync(destinationImage.File, destinationImage.Hash, destinationImage.Tags,
-                (Bitmap) destinationImage.Thumbnail,
+            return await AddImageAsync(image.File, image.Hash, image.Tags,
+                (Bitmap) image.Thumbnail,
                 cancellationToken);
         }
 
@@ -1263,7 +1262,7 @@ namespace QuickImage.Database
                     hash = ImagePhash.ComputeDigest(hashBitmap.ToBitmap(PixelFormat.Undefined).ToLuminanceImage(), 3.5f, 1f, 180);
                 }
                 bitmapMemoryStream.Position = 0;
-                var thumbnail = await global::QuickImage.Form1.CreateThumbnail(bitmapMemoryStream, 128, 128, cancellationToken);
+                var thumbnail = await Form1.CreateThumbnail(bitmapMemoryStream, 128, 128, cancellationToken);
                 var image = new QuickImage(file, hash, Array.Empty<string>(), thumbnail);
                 if (!await AddImageAsync(image, cancellationToken))
                 {
