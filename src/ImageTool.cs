@@ -51,11 +51,11 @@ namespace QuickImage
         /// <summary>
         /// Same as the file overload, but reads from a stream the caller supplies.
         /// </summary>
-        public async Task<Stream> ConvertTo(Stream fileStream, MagickFormat format, CancellationToken cancellationToken)
+        public async Task<Stream> ConvertTo(Stream imageStream, MagickFormat format, CancellationToken cancellationToken)
         {
             try
             {
-                using MagickImageCollection imageCollection = new(fileStream);
+                using MagickImageCollection imageCollection = new(imageStream);
                 MemoryStream memoryStream = new();
                 await imageCollection.WriteAsync(memoryStream, format, cancellationToken);
                 memoryStream.Position = 0;

@@ -49,7 +49,7 @@ namespace QuickImage
             this.Name = "PreviewForm";
             this.Text = "QuickImage: Preview";
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.PreviewForm_FormClosing);
-            this.Load += new System.EventHandler(this.ImagePreviewForm_Load);
+            this.Load += new System.EventHandler(this.PreviewForm_Load);
             ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.videoView1)).EndInit();
             this.ResumeLayout(false);

@@ -76,7 +76,7 @@ namespace QuickImage
             videoView1.BeginInvoke(new Action(() => { videoView1.MediaPlayer?.Play(_media); }));
         }
 
-        private async void ImagePreviewForm_Load(object sender, EventArgs e)
+        private async void PreviewForm_Load(object sender, EventArgs e)
         {
             JotFormTracker.Tracker.Track(this);
             try

@@ -55,11 +55,10 @@ namespace QuickImage
             // Only additions are shown. A Clear on the sink leaves the text box as it is.
             if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add)
             {
-                foreach (var event_ in e.NewItems)
+                // The sink stores each event as a rendered string, so this cast holds for its
+                // items.
+                foreach (string line in e.NewItems)
                 {
-                    // The sink stores each event as a rendered string, so this cast holds for its
-                    // items.
-                    var line = (string) event_;
                     // Emit runs on whichever thread logged, inside the sink's lock, so the append
                     // is posted to the form's thread instead of waiting for it there.
                     textBox1.BeginInvoke(new Action(() => textBox1.AppendText(line)));
@@ -76,9 +75,9 @@ namespace QuickImage
             // or shown twice.
             lock (_memorySink.Events)
             {
-                foreach (var event_ in _memorySink.Events)
+                foreach (var line in _memorySink.Events)
                 {
-                    textBox1.AppendText(event_);
+                    textBox1.AppendText(line);
                 }
 
                 _memorySink.Events.CollectionChanged += Events_CollectionChanged;

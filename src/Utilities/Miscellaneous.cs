@@ -8,7 +8,7 @@ namespace QuickImage.Utilities
 {
     public static class Miscellaneous
     {
-        private const int BufferSize = 81920;
+        internal const int BufferSize = 81920;
 
         /// <summary>
         /// Runs the action on the control's thread: synchronously through Invoke when called from

@@ -238,7 +238,7 @@ namespace QuickImage.Utilities.Extensions
 
         private static void CopyComStream(IStream source, Stream destination)
         {
-            var buffer = new byte[81920];
+            var buffer = new byte[Miscellaneous.BufferSize];
             var readPointer = Marshal.AllocCoTaskMem(sizeof(int));
             try
             {
