@@ -21,7 +21,7 @@ using Shipwreck.Phash.Bitmaps;
 
 namespace QuickImage
 {
-    public partial class QuickImage : Form
+    public partial class Form1 : Form
     {
         private void DeleteImages(IEnumerable<ListViewItem> items, CancellationToken cancellationToken)
         {
