@@ -206,7 +206,7 @@ namespace QuickImage
                     // repeated words.
                     foreach (var tag in Regex.Split(text, "[^\\w]+", RegexOptions.Compiled))
                         if (!string.IsNullOrEmpty(tag))
-                            tags.UnionWith(new[] { tag });
+                            tags.Add(tag);
                     if (!tags.Any())
                     {
                         progress.Report(new ImageListViewItemProgressSuccess<ListViewItem>(item, tags));
@@ -463,7 +463,7 @@ namespace QuickImage
                     {
                         await foreach (var keyword in _tagManager
                             .GetIptcKeywords(item.Name, cancellationToken))
-                            merge.UnionWith(new[] { keyword });
+                            merge.Add(keyword);
                     }
                     if (!await _quickImageDatabase.AddTagsAsync(item.Name, merge, cancellationToken))
                         progress.Report(new ImageListViewItemProgressFailure<ListViewItem>(item,

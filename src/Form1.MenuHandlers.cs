@@ -228,10 +228,10 @@ namespace QuickImage
 
         private async void loadMissingToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            var overlaps = imageListView.SelectedItems.OfType<ListViewItem>().ToArray();
+            var selectedItems = imageListView.SelectedItems.OfType<ListViewItem>().ToArray();
 
             // Each selected item's group name is passed to the loader as a path.
-            await LoadFilesAsync(overlaps.Select(item => item.Group.Name), this._magicMime, _cancellationToken);
+            await LoadFilesAsync(selectedItems.Select(item => item.Group.Name), this._magicMime, _cancellationToken);
         }
 
         private void moveToolStripMenuItem_DropDownOpening(object sender, EventArgs e)
@@ -255,10 +255,10 @@ namespace QuickImage
         private async void moveTargetToolStripMenuItem_Click(object sender, EventArgs e)
         {
             var button = (ToolStripButton)sender;
-            var overlaps = imageListView.SelectedItems.OfType<ListViewItem>();
+            var selectedItems = imageListView.SelectedItems.OfType<ListViewItem>();
 
             // The button's Name is the group key chosen in the move menu.
-            await MoveImagesAsync(overlaps, button.Name, _cancellationToken);
+            await MoveImagesAsync(selectedItems, button.Name, _cancellationToken);
 
         }
 
@@ -295,9 +295,9 @@ namespace QuickImage
                 return;
             }
 
-            var overlaps = imageListView.SelectedItems.OfType<ListViewItem>();
+            var selectedItems = imageListView.SelectedItems.OfType<ListViewItem>();
 
-            await ConvertImagesAsync(overlaps, text, _cancellationToken);
+            await ConvertImagesAsync(selectedItems, text, _cancellationToken);
         }
 
         private void button1_Click(object sender, EventArgs e)

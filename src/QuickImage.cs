@@ -292,7 +292,7 @@ namespace QuickImage
 
                         // The default string comparer is case-sensitive, so "Cat" and "cat" are
                         // both kept as tags.
-                        tags.UnionWith(new[] { keyword });
+                        tags.Add(keyword);
                     }
 
                     if (!tags.Any())
@@ -542,7 +542,7 @@ namespace QuickImage
                     {
                         await foreach (var iptcTag in this._tagManager.GetIptcKeywords(item.Name, cancellationToken))
                         {
-                            merge.UnionWith(new[] { iptcTag });
+                            merge.Add(iptcTag);
                         }
                     }
 
