@@ -378,14 +378,14 @@ namespace QuickImage
             // Takes at most one tag per idle event, so the UI stays responsive while many tags are
             // applied. The handler detaches itself when the selection is cancelled, when the
             // buffer is completed and empty, or on any error.
-            async void OnApplicationOnIdle(object idleHandlerSender, EventArgs idleHandlerArgs)
+            async void OnApplicationIdle(object idleHandlerSender, EventArgs idleHandlerArgs)
             {
                 try
                 {
                     if (_combinedSelectionCancellationToken.IsCancellationRequested)
                     {
                         toolStripStatusLabel1.Text = "Selection cancelled.";
-                        Application.Idle -= OnApplicationOnIdle;
+                        Application.Idle -= OnApplicationIdle;
                         return;
                     }
 
@@ -395,7 +395,7 @@ namespace QuickImage
                     if (!await bufferBlock.OutputAvailableAsync(_combinedSelectionCancellationToken))
                     {
                         toolStripStatusLabel1.Text = "Items selected.";
-                        Application.Idle -= OnApplicationOnIdle;
+                        Application.Idle -= OnApplicationIdle;
                         return;
                     }
 
@@ -422,11 +422,11 @@ namespace QuickImage
                 }
                 catch (OperationCanceledException)
                 {
-                    Application.Idle -= OnApplicationOnIdle;
+                    Application.Idle -= OnApplicationIdle;
                 }
                 catch (Exception exception)
                 {
-                    Application.Idle -= OnApplicationOnIdle;
+                    Application.Idle -= OnApplicationIdle;
                     Log.Warning(exception, "Failed selecting tags for image.");
                 }
                 finally
@@ -466,7 +466,7 @@ namespace QuickImage
                     this.InvokeIfRequired(form =>
                     {
                         form.toolStripStatusLabel1.Text = "Selecting items...";
-                        Application.Idle += OnApplicationOnIdle;
+                        Application.Idle += OnApplicationIdle;
                     });
 
                     ConcurrentBag<Task> tasks = new ConcurrentBag<Task>();
@@ -499,7 +499,7 @@ namespace QuickImage
                     this.InvokeIfRequired(form =>
                     {
                         form.toolStripStatusLabel1.Text = "Failed selecting items.";
-                        Application.Idle -= OnApplicationOnIdle;
+                        Application.Idle -= OnApplicationIdle;
                     });
 
                     Log.Warning(ex, "Could not select items.");

@@ -180,7 +180,7 @@ namespace QuickImage
                 }
             }, new() { CancellationToken = cancellationToken, TaskScheduler = _formTaskScheduler });
 
-            var enumerable = files as string[] ?? files.ToArray();
+            var entries = files as string[] ?? files.ToArray();
 
             var fileInputBlock = new BufferBlock<string>(new DataflowBlockOptions { CancellationToken = cancellationToken });
             var databaseTransformBlock = new TransformBlock<string, Database.QuickImage>(async file => await _quickImageDatabase.GetImageAsync(file, cancellationToken), new ExecutionDataflowBlockOptions { CancellationToken = cancellationToken });
@@ -211,7 +211,7 @@ namespace QuickImage
                 // Each argument may expand into several files, and all sends are awaited before
                 // the input completes. Otherwise Complete could turn away paths that are still
                 // being sent.
-                foreach (var file in enumerable)
+                foreach (var file in entries)
                     await foreach (var path in GetFilesAsync(file, Configuration, magicMime, cancellationToken).WithCancellation(cancellationToken))
                         tasks.Add(fileInputBlock.SendAsync(path, cancellationToken));
                 await Task.WhenAll(tasks);
@@ -232,10 +232,10 @@ namespace QuickImage
 
         async Task OcrImagesAsync(IEnumerable<ListViewItem> items, CancellationToken cancellationToken)
         {
-            var enumerable = items as ListViewItem[] ?? items.ToArray();
+            var listViewItems = items as ListViewItem[] ?? items.ToArray();
             toolStripProgressBar1.Style = ProgressBarStyle.Continuous;
             toolStripProgressBar1.Minimum = 0;
-            toolStripProgressBar1.Maximum = enumerable.Length;
+            toolStripProgressBar1.Maximum = listViewItems.Length;
             toolStripProgressBar1.Value = 0;
             toolStripStatusLabel1.Text = "Settings text in images to tags using OCR...";
             // The progress bar is set up before the lock is taken. If the wait is cancelled, the
@@ -245,7 +245,7 @@ namespace QuickImage
 
             try
             {
-                await OcrImages(enumerable, _listViewItemProgress, cancellationToken);
+                await OcrImages(listViewItems, _listViewItemProgress, cancellationToken);
             }
             catch (Exception exception)
             {
@@ -257,10 +257,10 @@ namespace QuickImage
 
         async Task ConvertImagesAsync(IEnumerable<ListViewItem> items, string extension, CancellationToken cancellationToken)
         {
-            var enumerable = items as ListViewItem[] ?? items.ToArray();
+            var listViewItems = items as ListViewItem[] ?? items.ToArray();
             toolStripProgressBar1.Style = ProgressBarStyle.Continuous;
             toolStripProgressBar1.Minimum = 0;
-            toolStripProgressBar1.Maximum = enumerable.Length;
+            toolStripProgressBar1.Maximum = listViewItems.Length;
             toolStripProgressBar1.Value = 0;
             toolStripStatusLabel1.Text = "Converting images...";
             try { await _imageListViewLock.WaitAsync(cancellationToken); } catch { return; }
@@ -268,7 +268,7 @@ namespace QuickImage
 
             try
             {
-                await ConvertImages(enumerable, extension, _quickImageListViewProgress, cancellationToken);
+                await ConvertImages(listViewItems, extension, _quickImageListViewProgress, cancellationToken);
             }
             catch (Exception exception)
             {
@@ -306,10 +306,10 @@ namespace QuickImage
 
         async Task MoveImagesAsync(IEnumerable<ListViewItem> items, string destinationDirectory, CancellationToken cancellationToken)
         {
-            var enumerable = items as ListViewItem[] ?? items.ToArray();
+            var listViewItems = items as ListViewItem[] ?? items.ToArray();
             toolStripProgressBar1.Style = ProgressBarStyle.Continuous;
             toolStripProgressBar1.Minimum = 0;
-            toolStripProgressBar1.Maximum = enumerable.Length;
+            toolStripProgressBar1.Maximum = listViewItems.Length;
             toolStripProgressBar1.Value = 0;
             toolStripStatusLabel1.Text = "Moving images...";
             try { await _imageListViewLock.WaitAsync(cancellationToken); } catch { return; }
@@ -317,7 +317,7 @@ namespace QuickImage
 
             try
             {
-                await MoveImages(enumerable, destinationDirectory, _quickImageListViewProgress, cancellationToken);
+                await MoveImages(listViewItems, destinationDirectory, _quickImageListViewProgress, cancellationToken);
             }
             catch (Exception exception)
             {
@@ -333,10 +333,10 @@ namespace QuickImage
         /// </summary>
         void DeleteImages(IEnumerable<ListViewItem> items, CancellationToken cancellationToken)
         {
-            var enumerable = items as ListViewItem[] ?? items.ToArray();
+            var listViewItems = items as ListViewItem[] ?? items.ToArray();
             toolStripProgressBar1.Style = ProgressBarStyle.Continuous;
             toolStripProgressBar1.Minimum = 0;
-            toolStripProgressBar1.Maximum = enumerable.Length;
+            toolStripProgressBar1.Maximum = listViewItems.Length;
             toolStripProgressBar1.Value = 0;
 
             var databaseRemoveBlock = new BufferBlock<ListViewItem>(new DataflowBlockOptions { CancellationToken = cancellationToken });
@@ -355,7 +355,7 @@ namespace QuickImage
                 {
                     using var _ = databaseRemoveBlock.LinkTo(removelistViewItemsActionBlock, new DataflowLinkOptions { PropagateCompletion = true });
 
-                    foreach (var item in enumerable)
+                    foreach (var item in listViewItems)
                     {
                         // Stops between files. Items already deleted stay deleted, and the finally
                         // still releases the lock.
